@@ -1,0 +1,27 @@
+namespace PTM2.Models;
+
+/// <summary>Defines a PTM API endpoint.</summary>
+public enum ApiRegion
+{
+    /// <summary>
+    /// Count is not a region; it marks how many regions come before it.
+    /// </summary>
+    Row,
+    Usa,
+    Count
+}
+
+public enum EmailAvailability
+{
+    Available,
+    Reserved,
+    Error
+}
+
+public enum LoginResult
+{
+    Success,
+    UnverifiedEmail,
+    InvalidCredentials,
+    ConnectionError
+}
