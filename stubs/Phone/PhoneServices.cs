@@ -177,12 +177,14 @@ namespace Phone
     }
 
     /// <summary>
-    /// The BankID app on this phone: installed unless PHONE_BANKID_APP=0; when launched it signs
-    /// the order at the server stand-in (PHONE_SERVER, default http://127.0.0.1:5080).
+    /// The BankID app on this phone: installed unless PHONE_BANKID_APP=0. Launched, it has the user
+    /// sign the order at the server stand-in (PHONE_SERVER, default http://127.0.0.1:5080) as the
+    /// person PHONE_PERSONAL_NUMBER (when unset the server picks one).
     /// </summary>
     sealed class BankIdApp : IAuthAppService
     {
         private static readonly string Server = Environment.GetEnvironmentVariable("PHONE_SERVER") ?? "http://127.0.0.1:5080";
+        private static readonly string? PersonalNumber = Environment.GetEnvironmentVariable("PHONE_PERSONAL_NUMBER");
         private static readonly HttpClient Http = new();
 
         public bool AppExists() => Environment.GetEnvironmentVariable("PHONE_BANKID_APP") != "0";
@@ -191,17 +193,21 @@ namespace Phone
         {
             if (!AppExists())
                 return false;
-            Console.WriteLine("*** BankID app opened: the user signs in.");
-            _ = Approve(autoStartToken);
+            Console.WriteLine("*** BankID app opened: the user signs.");
+            _ = Sign(autoStartToken);
             return true;
         }
 
-        private static async Task Approve(string autoStartToken)
+        /// <summary>The user opens the order, then after a moment enters the PIN.</summary>
+        private static async Task Sign(string autoStartToken)
         {
+            var order = $"{Server}/bankid/approve?autoStartToken={Uri.EscapeDataString(autoStartToken)}";
             try
             {
-                var response = await Http.PostAsync($"{Server}/bankid/approve?autoStartToken={Uri.EscapeDataString(autoStartToken)}", null);
-                Console.WriteLine($"(BankID app: order approved, {(int)response.StatusCode})");
+                await Http.PostAsync(order + "&step=sign", null);
+                await Task.Delay(TimeSpan.FromSeconds(2));
+                var response = await Http.PostAsync(order + (PersonalNumber != null ? "&personalNumber=" + Uri.EscapeDataString(PersonalNumber) : ""), null);
+                Console.WriteLine($"(BankID app: {await response.Content.ReadAsStringAsync()})".Trim());
             }
             catch (HttpRequestException e)
             {
