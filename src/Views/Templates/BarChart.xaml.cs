@@ -1,7 +1,5 @@
 using Microsoft.Maui.Controls;
-using PTM2.Models.Statistics;
 using PTM2.Utils;
-using PTM2.ViewModels.Statistics;
 
 namespace PTM2.Views.Templates;
 

@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.Maui.Controls;
+using PTM2.Localizations;
+using PTM2.Models;
+using PTM2.Services;
+using PTM2.Services.Collections;
+
+namespace PTM2.ViewModels
+{
+    /// <summary>
+    /// Backs the settings screen. Every change is saved at once; a change to the reminder settings
+    /// also reschedules the reminders and refreshes the list of upcoming ones.
+    /// </summary>
+    public class SettingsViewModel : BaseViewModel
+    {
+        private readonly UIServices _services;
+        private readonly ReminderScheduler _reminders;
+        private Layout? _remindersLayout;
+
+        public SettingsViewModel(UIServices services, ReminderScheduler reminders)
+        {
+            _services = services;
+            _reminders = reminders;
+        }
+
+        private Settings Current => _services.Settings.Current;
+
+        public List<string> AvailableLanguages => LanguageList.AvailableCultureNativeNames;
+
+        public string CurrentLanguage
+        {
+            // With no saved language, the current locale's name is shown.
+            get => LanguageList.GetNativeName(Current.Language ?? _services.Localization.CurrentLocale.Name);
+            set
+            {
+                if (value == null)
+                    return;
+
+                // Only saved here; the picker's SelectedIndexChanged then calls OnLanguageChange,
+                // which applies it.
+                Current.Language = LanguageList.GetCultureName(value);
+                _services.Settings.Save();
+                OnPropertyChanged("CurrentLanguage");
+            }
+        }
+
+        public bool UseExerciseVideos
+        {
+            get => Current.UseExerciseVideos;
+            set
+            {
+                Current.UseExerciseVideos = value;
+                _services.Settings.Save();
+                OnPropertyChanged("UseExerciseVideos");
+            }
+        }
+
+        public bool UseLocalReminders
+        {
+            get => Current.UseLocalReminders;
+            set
+            {
+                Current.UseLocalReminders = value;
+                SaveAndReschedule("UseLocalReminders");
+            }
+        }
+
+        public TimeSpan NotifyOnceTime
+        {
+            get => Current.NotifyOnceTime;
+            set
+            {
+                Current.NotifyOnceTime = value;
+                SaveAndReschedule("NotifyOnceTime");
+            }
+        }
+
+        public TimeSpan NotifyBetweenStartTime
+        {
+            get => Current.NotifyBetweenStartTime;
+            set
+            {
+                Current.NotifyBetweenStartTime = value;
+                SaveAndReschedule("NotifyBetweenStartTime");
+            }
+        }
+
+        public TimeSpan NotifyBetweenEndTime
+        {
+            get => Current.NotifyBetweenEndTime;
+            set
+            {
+                Current.NotifyBetweenEndTime = value;
+                SaveAndReschedule("NotifyBetweenEndTime");
+            }
+        }
+
+        /// <summary>
+        /// The date up to which reminders run: the latest end of a program that has not ended.
+        /// Empty when there is none.
+        /// </summary>
+        public string LastReminder => _reminders.LastReminder?.ToShortDateString() ?? "";
+
+        /// <summary>
+        /// The layout the view shows the upcoming reminders in; it is filled when handed over.
+        /// </summary>
+        public Layout? RemindersLayout
+        {
+            get => _remindersLayout;
+            set
+            {
+                _remindersLayout = value;
+                FillReminders();
+            }
+        }
+
+        public void OnLanguageChange()
+        {
+            // This may be null when no language was saved. ChangeLanguage ignores it then.
+            _services.Localization.ChangeLanguage(Current.Language);
+            FillReminders();
+        }
+
+        private void SaveAndReschedule(string propertyName)
+        {
+            _services.Settings.Save();
+
+            if (Current.UseLocalReminders)
+                _reminders.UpdateReminders();
+            else
+                _reminders.ClearReminders();
+
+            OnPropertyChanged(propertyName);
+            OnPropertyChanged("LastReminder");
+            FillReminders();
+        }
+
+        /// <summary>
+        /// One entry per day of the coming week with reminders, as the scheduler counted them: a
+        /// single reminder at the once-a-day time, several spread evenly over the notify-between
+        /// window. Shows the no-reminders text when reminders are off or none are due.
+        /// </summary>
+        private void FillReminders()
+        {
+            if (_remindersLayout == null)
+                return;
+
+            _remindersLayout.Children.Clear();
+            var culture = _services.Localization.CurrentLocale;
+
+            for (var i = 0; i < 7 && Current.UseLocalReminders && _reminders.WeekdayReminderCount != null; i++)
+            {
+                var day = DateTime.Today.AddDays(i);
+                var count = _reminders.WeekdayReminderCount[day.DayOfWeek];
+                if (count <= 0)
+                    continue;
+
+                var times = count == 1
+                    ? [Current.NotifyOnceTime]
+                    : Enumerable.Range(0, count).Select(n =>
+                        Current.NotifyBetweenStartTime + (Current.NotifyBetweenEndTime - Current.NotifyBetweenStartTime) / (count - 1) * n);
+
+                AddReminderLabel(day.ToString("ddd", culture) + "\n" +
+                    string.Join("\n", times.Select(time => (day + time).ToString("t", culture))));
+            }
+
+            if (_remindersLayout.Children.Count == 0)
+                AddReminderLabel(AppResources.SettingsView_Text_NoReminders);
+        }
+
+        private void AddReminderLabel(string text)
+        {
+            var label = new Label { Text = text, HorizontalTextAlignment = TextAlignment.Center };
+            label.SetDynamicResource(Label.TextColorProperty, "PrimaryTextColor");
+            _remindersLayout!.Children.Add(label);
+        }
+    }
+}
