@@ -1,5 +1,4 @@
 using PTM2.Models;
-using CommunityToolkit.Maui.Views;
 
 namespace PTM2.Messages
 {

@@ -1,5 +1,3 @@
-using PTM2.Helpers;
-
 namespace PTM2.Services
 {
     /// <summary>

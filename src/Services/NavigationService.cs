@@ -41,7 +41,8 @@ namespace PTM2.Services
         /// New Page will be pushed to back of navigation stack
         /// </summary>
         /// <typeparam name="T">Page Type</typeparam>
-        public void SetPage<T>(bool navigation, Action<T>? onPageSet = null) where T : Page
+        /// <param name="navigation">Null wraps every page but a FlyoutPage, which must be the root.</param>
+        public void SetPage<T>(bool? navigation = null, Action<T>? onPageSet = null) where T : Page
         {
             var window = Application.Current?.Windows[0];
 
@@ -54,7 +55,7 @@ namespace PTM2.Services
 
                 // True wraps the page in a NavigationPage so pushes work from it; false sets it
                 // alone as the root.
-                if (navigation)
+                if (navigation ?? page is not FlyoutPage)
                     window.Page = new NavigationPage(page);
                 else
                     window.Page = page;

@@ -1,5 +1,3 @@
-using Android.App;
-using Android.Content;
 using PTM2.Messages;
 using PTM2.Models;
 using PTM2.Utils;

@@ -221,11 +221,11 @@ namespace PTM2.ViewModels
 
                 // A linked exercise without its own unit takes the first defined unit among its
                 // linked exercises; with none, the unit text is empty.
-                if (ActiveExercise.IsLinkedExercise && unit == PTM2.Models.WeightUnit.Undefined)
+                if (ActiveExercise.IsLinkedExercise && unit == PTM2.Models.WeightUnit.Unknown)
                 {
                     foreach (var linkedExercise in ActiveExercise.LinkedExercises)
                     {
-                        if (linkedExercise.WeightUnit != PTM2.Models.WeightUnit.Undefined)
+                        if (linkedExercise.WeightUnit != PTM2.Models.WeightUnit.Unknown)
                         {
                             unit = linkedExercise.WeightUnit;
                             break;

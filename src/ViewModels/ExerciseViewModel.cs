@@ -302,7 +302,7 @@ namespace PTM2.ViewModels
             var runningPrograms = _pt.User.ActivePrograms;
             var executions = _db.GetStoredExecutions();
 
-            var currentExerciseGroup = new ExerciseListGroup(AppResources.ExerciseView_Header_Next, isSpecial: false);
+            var currentExerciseGroup = new ExerciseListGroup(AppResources.ExerciseView_Header_Next, isExecuted: false);
             var nextExerciseGroup = new ExerciseListGroup(AppResources.ExerciseView_Header_LaterToday, true);
             // Clearing in place keeps the same collection instances, so the bindings and the lists
             // handed to the details page stay attached.

@@ -170,7 +170,7 @@ namespace PTM2.ViewModels
 
         private async Task OnTermsTextPressed()
         {
-            await _services.Navigation.PushPage(new EulaView(termsOnly: true, TermsAccepted, OnEulaAccepted, OnEulaDeclined), true);
+            await _services.Navigation.PushPage(new EulaView(Interactive: true, TermsAccepted, OnEulaAccepted, OnEulaDeclined), true);
         }
 
         private void OnEulaAccepted()

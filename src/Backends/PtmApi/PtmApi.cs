@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
-using CommunityToolkit.Maui.Core;
 using Microsoft.Extensions.Options;
 using Microsoft.Maui.ApplicationModel;
 using Newtonsoft.Json;

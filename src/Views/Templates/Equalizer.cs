@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Microsoft.Maui.Controls;
-using PTM2.Shared.Resources.Languages;
 
 namespace PTM2.Views.Templates
 {
