@@ -9,13 +9,10 @@
 //         pending:  hintCode "outstandingTransaction" (with qrCode) until the app takes the order,
 //                   then "userSign"; failed: hintCode "expiredTransaction" (no approval within
 //                   BankIdTimeout, 180 s) or "userCancel" (cancelled); complete: no hintCode, and
-//                   the token fields "access_token", "refresh_token", "expires_in", "token_type".
+//                   "token": { "access_token", "refresh_token", "expires_in", "token_type" }.
 //         qrCode = "bankid.<qrStartToken>.<seconds since the order started>.<hex HMAC-SHA256 of the
 //                  seconds, keyed with qrStartSecret>", as BankID's animated QR codes are made.
 //     404 unknown orderRef
-//   POST {region}/api/v1/external-auth/bankid/result/{orderRef}
-//     200 { "access_token", "refresh_token", "expires_in", "token_type" } once complete (the account
-//         signed in has no e-mail); 409 with the collect body while not complete; 404 unknown.
 //   POST {region}/api/v1/external-auth/bankid/cancel/{orderRef}
 //     200 { "orderRef", "status": "failed", "hintCode": "userCancel" }; 404 unknown.
 // The BankID app (on the phone stand-in, or a person with curl for the other device):
@@ -73,8 +70,6 @@ namespace PtmServer
                     {
                         case "collect":
                             return Results.Json(CollectBody(order));
-                        case "result":
-                            return order.Token != null ? Results.Json(order.Token) : Results.Json(CollectBody(order), statusCode: 409);
                         case "cancel":
                             if (order.Status == "pending") (order.Status, order.HintCode) = ("failed", "userCancel");
                             return Results.Json(CollectBody(order));
@@ -136,11 +131,7 @@ namespace PtmServer
                 string code = Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(order.QrStartSecret), Encoding.UTF8.GetBytes(seconds)));
                 body["qrCode"] = $"bankid.{order.QrStartToken}.{seconds}.{code}";
             }
-            if (order.Token != null)
-            {
-                foreach (var field in JsonSerializer.SerializeToNode(order.Token)!.AsObject())
-                    body[field.Key] = field.Value?.DeepClone();
-            }
+            if (order.Token != null) body["token"] = JsonSerializer.SerializeToNode(order.Token);
             return body;
         }
     }
