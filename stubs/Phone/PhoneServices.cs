@@ -29,6 +29,9 @@ namespace Phone
         {
             var services = builder.Services;
             services.AddSingleton<IDispatcherProvider>(loop);
+#pragma warning disable CS0612
+            DependencyService.RegisterSingleton<IFontNamedSizeService>(new FontSizes());
+#pragma warning restore CS0612
             services.AddSingleton<IAppInfo>(new PhoneAppInfo());
             services.AddSingleton<IEmail>(new MailApp());
             services.AddSingleton<ILauncher>(new BrowserApp());
@@ -70,6 +73,23 @@ namespace Phone
             return alert.Result.Task;
         }
     }
+
+#pragma warning disable CS0612 // The named sizes the app's XAML uses are obsolete, still served by this service.
+    /// <summary>The phone's text sizes for named sizes (Small, Medium, ...).</summary>
+    sealed class FontSizes : IFontNamedSizeService
+    {
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+        {
+            NamedSize.Micro => 10,
+            NamedSize.Small or NamedSize.Header => 14,
+            NamedSize.Caption => 12,
+            NamedSize.Medium or NamedSize.Body or NamedSize.Subtitle => 16,
+            NamedSize.Large => 22,
+            NamedSize.Title => 24,
+            _ => 14,
+        };
+    }
+#pragma warning restore CS0612
 
     sealed class PhoneAppInfo : IAppInfo
     {
@@ -207,7 +227,7 @@ namespace Phone
                 await Http.PostAsync(order + "&step=sign", null);
                 await Task.Delay(TimeSpan.FromSeconds(2));
                 var response = await Http.PostAsync(order + (PersonalNumber != null ? "&personalNumber=" + Uri.EscapeDataString(PersonalNumber) : ""), null);
-                Console.WriteLine($"(BankID app: {await response.Content.ReadAsStringAsync()})".Trim());
+                Console.WriteLine($"(BankID app: {(await response.Content.ReadAsStringAsync()).Trim()})");
             }
             catch (HttpRequestException e)
             {

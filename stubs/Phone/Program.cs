@@ -1,6 +1,7 @@
 // Stands in for the phone's operating system: gives PTM2 its private data folder, starts it as a
 // phone does, and runs its main thread, showing each page as text and taking typed commands from
 // the keyboard, a file or a pipe.
+using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Phone
@@ -15,6 +16,13 @@ namespace Phone
                 ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "PTM2");
             Directory.CreateDirectory(home);
             Environment.SetEnvironmentVariable("HOME", home);
+
+            // The phone's language and region: the user's locale (LANG), else English (United States).
+            if (CultureInfo.CurrentCulture.Name == "")
+            {
+                CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo("en-US");
+                CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = CultureInfo.DefaultThreadCurrentCulture;
+            }
 
             var loop = new MainLoop();
             SynchronizationContext.SetSynchronizationContext(loop);
@@ -48,43 +56,35 @@ namespace Phone
         private static int Run(MainLoop loop, Screen screen)
         {
             var next = new SemaphoreSlim(0);
-            string? command = null;
             bool ended = false, showDue = true;
             var waitUntil = DateTime.MinValue;
 
             var input = new Thread(() =>
             {
-                while (true)
+                string? line;
+                do
                 {
                     next.Wait();
                     if (!Console.IsInputRedirected)
                         Console.Write("> ");
-                    var line = Console.ReadLine();
+                    line = Console.ReadLine();
                     if (line != null && Console.IsInputRedirected)
                         Console.WriteLine("> " + line);
-                    loop.Dispatch(() => { command = line; ended = line == null; });
-                    if (line == null)
-                        return;
+                    loop.Dispatch(() =>
+                    {
+                        var wait = TimeSpan.Zero;
+                        showDue = true;
+                        ended = line == null || !screen.Execute(line, ref wait);
+                        waitUntil = DateTime.Now + wait;
+                    });
                 }
+                while (line != null);
             }) { IsBackground = true };
             input.Start();
 
             while (true)
             {
-                if (loop.RunOne(TimeSpan.FromMilliseconds(300)))
-                {
-                    if (command != null)
-                    {
-                        var wait = TimeSpan.Zero;
-                        if (!screen.Execute(command, ref wait))
-                            return 0;
-                        waitUntil = DateTime.Now + wait;
-                        command = null;
-                        showDue = true;
-                    }
-                    continue;
-                }
-                if (DateTime.Now < waitUntil)
+                if (loop.RunOne(TimeSpan.FromMilliseconds(300)) || DateTime.Now < waitUntil)
                     continue;
                 if (ended)
                     return 0;

@@ -142,6 +142,10 @@ namespace Phone
                     WalkItems(items, lines);
                     break;
                 case Layout layout:
+                    // What a screen reader says for a group that shows no text (e.g. an image tile).
+                    if (SemanticProperties.GetDescription(layout) is { Length: > 0 } description
+                        && !((IVisualTreeElement)layout).GetVisualTreeDescendants().OfType<Label>().Any())
+                        lines.Add(description);
                     foreach (var child in layout.Children)
                         Walk(child as Element, lines);
                     break;
@@ -160,10 +164,10 @@ namespace Phone
         private void WalkItems(ItemsView view, List<string> lines)
         {
             var structured = view as StructuredItemsView;
-            WalkHeaderFooter(structured?.Header, lines);
+            WalkHeaderFooter(view, structured?.Header, lines);
             var items = view.ItemsSource?.Cast<object>().ToList() ?? [];
             if (items.Count == 0)
-                WalkHeaderFooter(view.EmptyView, lines);
+                WalkHeaderFooter(view, view.EmptyView, lines);
 
             var groups = view as GroupableItemsView;
             foreach (var item in items)
@@ -179,7 +183,7 @@ namespace Phone
                     WalkItem(view, item, lines);
                 }
             }
-            WalkHeaderFooter(structured?.Footer, lines);
+            WalkHeaderFooter(view, structured?.Footer, lines);
         }
 
         private void WalkItem(ItemsView view, object item, List<string> lines)
@@ -195,10 +199,15 @@ namespace Phone
             }, "- ");
         }
 
-        private void WalkHeaderFooter(object? headerOrFooter, List<string> lines)
+        /// <summary>A header, footer or empty view placed under its list, which gives it the
+        /// list's binding context as a phone's list does.</summary>
+        private void WalkHeaderFooter(ItemsView view, object? headerOrFooter, List<string> lines)
         {
             if (headerOrFooter is Element element)
+            {
+                element.Parent ??= view;
                 Walk(element, lines);
+            }
             else if (headerOrFooter != null)
                 lines.Add(headerOrFooter.ToString() ?? "");
         }
@@ -237,7 +246,7 @@ namespace Phone
 
         private static string? Source(ImageSource? source) => source switch
         {
-            FileImageSource file => file.File,
+            FileImageSource file => Path.GetFileName(file.File),
             UriImageSource uri => uri.Uri?.ToString(),
             _ => null,
         };
