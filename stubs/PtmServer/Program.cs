@@ -31,11 +31,6 @@ builder.WebHost.ConfigureKestrel(k =>
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 
 var app = builder.Build();
-app.Use(async (context, next) =>
-{
-    await next();
-    Console.WriteLine($"{context.Request.Method} {context.Request.Path}{context.Request.QueryString} -> {context.Response.StatusCode}");
-});
 
 string gateway = $"https://127.0.0.1:{httpsPort}/PT_IntegrationService/api/PTSet";
 static string? Str(JsonObject? o, string key) => o?[key] is JsonValue v && v.TryGetValue(out string? s) ? s : null;

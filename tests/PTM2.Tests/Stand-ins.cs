@@ -1,0 +1,91 @@
+using System.Diagnostics;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PTM2.Tests
+{
+    /// <summary>
+    /// Runs the app on the phone stand-in with typed commands, as a person would, and returns what
+    /// the phone showed.
+    /// </summary>
+    public class PhoneRun
+    {
+        static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+
+        public static string StubDll(string project) => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
+            "../../../../../stubs", project, "bin", Configuration, "net10.0", project + ".dll"));
+
+        /// <summary>
+        /// The phone's data folder, where the app keeps its database and programs.
+        /// </summary>
+        public string Home { get; } = Directory.CreateTempSubdirectory("ptm2-phone-").FullName;
+
+        public string Run(params string[] commands)
+        {
+            var start = new ProcessStartInfo("dotnet", [StubDll("Phone")])
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            start.Environment["PTM2_HOME"] = Home;
+            start.Environment["LANG"] = "en_US.UTF-8";
+            if (PtmServer.CertFile != null)
+                start.Environment["SSL_CERT_FILE"] = PtmServer.CertFile;
+            using var phone = Process.Start(start)!;
+            var error = phone.StandardError.ReadToEndAsync();
+            phone.StandardInput.Write(string.Join("\n", commands) + "\n");
+            phone.StandardInput.Close();
+            var output = phone.StandardOutput.ReadToEndAsync();
+            if (!phone.WaitForExit(180_000))
+                phone.Kill(true);
+            return output.Result + error.Result;
+        }
+
+        /// <summary>
+        /// The last page shown, from its header line on.
+        /// </summary>
+        public static string LastPage(string output) => output[Math.Max(0, output.LastIndexOf("====  ("))..];
+    }
+
+    /// <summary>
+    /// The server stand-in on 127.0.0.1, with its sample data, for one test class.
+    /// </summary>
+    public sealed class PtmServer : IDisposable
+    {
+        public static string? CertFile { get; private set; }
+        private readonly Process _server;
+
+        public PtmServer()
+        {
+            CertFile = Path.Combine(Directory.CreateTempSubdirectory("ptm2-server-").FullName, "ptmserver.crt");
+            var start = new ProcessStartInfo("dotnet", [PhoneRun.StubDll("PtmServer"), "--CertFile", CertFile])
+            {
+                RedirectStandardOutput = true,
+                WorkingDirectory = Path.GetDirectoryName(PhoneRun.StubDll("PtmServer"))
+            };
+            _server = Process.Start(start)!;
+            _server.OutputDataReceived += (_, e) => { lock (Output) Output.Add(e.Data ?? ""); };
+            _server.BeginOutputReadLine();
+            var until = DateTime.Now.AddSeconds(60);
+            while (!File.Exists(CertFile) || new FileInfo(CertFile).Length == 0)
+            {
+                Assert.False(_server.HasExited || DateTime.Now > until, "the server stand-in did not start");
+                Thread.Sleep(200);
+            }
+        }
+
+        /// <summary>
+        /// What the server printed (mails among it).
+        /// </summary>
+        public List<string> Output { get; } = [];
+
+        public void Dispose()
+        {
+            _server.Kill(true);
+            _server.WaitForExit();
+            CertFile = null;
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using PTM2.Models;
+using PTM2.Services;
+using Xunit;
+
+namespace PTM2.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void StartOpensLandingWithoutASessionAndLogsInWithOne()
+        {
+            var phone = new PhoneRun();
+            Assert.StartsWith("====  (LandingView)", PhoneRun.LastPage(phone.Run("show")));
+
+            var home = Environment.GetEnvironmentVariable("HOME");
+            Environment.SetEnvironmentVariable("HOME", phone.Home);
+            var db = new SQLiteDB();
+            db.SaveUserAccount(new Account { Email = "anna@example.com", Identifier = "anna@example.com", EmailVerified = true });
+            db.SaveSessionToken(new TokenResponse { AccessToken = "stored", RefreshToken = "stored", ExpiresIn = 3600 });
+            Environment.SetEnvironmentVariable("HOME", home);
+
+            // LoginView logs in with the stored session at once; with no server that still counts.
+            Assert.Contains("(ExerciseView) ====", phone.Run("quit"));
+        }
+    }
+}
