@@ -1,6 +1,7 @@
 // Stands in for the phone's operating system: the services a phone gives the app (dialogs,
 // app info, mail, browser, display, notifications) and the BankID app installed on the phone.
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Maui.Controls.Internals;
 using PTM2.Models;
 using PTM2.Services;
@@ -28,6 +29,8 @@ namespace Phone
         public void Register(MauiAppBuilder builder)
         {
             var services = builder.Services;
+            // The app's settings may be pointed elsewhere for a run, e.g. PTM2_PtmApi__Servers__0__Url.
+            builder.Configuration.AddEnvironmentVariables("PTM2_");
             services.AddSingleton<IDispatcherProvider>(loop);
 #pragma warning disable CS0612
             DependencyService.RegisterSingleton<IFontNamedSizeService>(new FontSizes());

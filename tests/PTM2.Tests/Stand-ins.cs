@@ -31,8 +31,15 @@ namespace PTM2.Tests
             };
             start.Environment["PTM2_HOME"] = Home;
             start.Environment["LANG"] = "en_US.UTF-8";
-            if (PtmServer.CertFile != null)
-                start.Environment["SSL_CERT_FILE"] = PtmServer.CertFile;
+            if (PtmServer.Current is { } server)
+            {
+                start.Environment["SSL_CERT_FILE"] = server.CertFile;
+                start.Environment["PHONE_SERVER"] = server.Url;
+                start.Environment["PTM2_PtmApi__Servers__0__Url"] = server.Url + "/row";
+                start.Environment["PTM2_PtmApi__Servers__1__Url"] = server.Url + "/usa";
+                start.Environment["PTM2_Bellato__Gateways__Row"] = server.Gateway;
+                start.Environment["PTM2_Bellato__Gateways__Usa"] = server.Gateway;
+            }
             using var phone = Process.Start(start)!;
             var error = phone.StandardError.ReadToEndAsync();
             phone.StandardInput.Write(string.Join("\n", commands) + "\n");
@@ -50,17 +57,32 @@ namespace PTM2.Tests
     }
 
     /// <summary>
-    /// The server stand-in on 127.0.0.1, with its sample data, for one test class.
+    /// The server stand-in on free ports of 127.0.0.1, with its sample data, for one test class.
     /// </summary>
     public sealed class PtmServer : IDisposable
     {
-        public static string? CertFile { get; private set; }
+        public static PtmServer? Current { get; private set; }
+        public string CertFile { get; } = Path.Combine(Directory.CreateTempSubdirectory("ptm2-server-").FullName, "ptmserver.crt");
+        public string Url { get; }
+        public string Gateway { get; }
         private readonly Process _server;
+
+        static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
 
         public PtmServer()
         {
-            CertFile = Path.Combine(Directory.CreateTempSubdirectory("ptm2-server-").FullName, "ptmserver.crt");
-            var start = new ProcessStartInfo("dotnet", [PhoneRun.StubDll("PtmServer"), "--CertFile", CertFile])
+            int http = FreePort(), https = FreePort();
+            Url = $"http://127.0.0.1:{http}";
+            Gateway = $"127.0.0.1:{https}";
+            var start = new ProcessStartInfo("dotnet", [PhoneRun.StubDll("PtmServer"), "--CertFile", CertFile,
+                "--HttpPort", http.ToString(), "--HttpsPort", https.ToString()])
             {
                 RedirectStandardOutput = true,
                 WorkingDirectory = Path.GetDirectoryName(PhoneRun.StubDll("PtmServer"))
@@ -74,6 +96,7 @@ namespace PTM2.Tests
                 Assert.False(_server.HasExited || DateTime.Now > until, "the server stand-in did not start");
                 Thread.Sleep(200);
             }
+            Current = this;
         }
 
         /// <summary>
@@ -85,7 +108,7 @@ namespace PTM2.Tests
         {
             _server.Kill(true);
             _server.WaitForExit();
-            CertFile = null;
+            Current = null;
         }
     }
 }
