@@ -81,6 +81,11 @@ namespace PTM2.ViewModels
         /// </summary>
         private void OnRefresh()
         {
+            // Setting IsRefreshing makes the RefreshView run this command again; a sync already
+            // running is not started twice.
+            if (refreshTask is { IsCompleted: false })
+                return;
+
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 IsRefreshing = true;
@@ -89,7 +94,7 @@ namespace PTM2.ViewModels
             });
 
             //This does a server call
-            Task.Run(async () =>
+            refreshTask = Task.Run(async () =>
             {
                 // Executions are synchronized before programs are fetched, so the later rebuild
                 // reads stored executions that include the uploaded ones.
@@ -476,6 +481,7 @@ namespace PTM2.ViewModels
         private readonly PTManager _pt;
         private readonly CancellationTokenSource cancellationTokenSource;
         private bool isRefreshing;
+        private Task? refreshTask;
         private readonly List<PTExercise> currentExercises = new();
         private readonly List<PTExercise> nextExercises = new();
         private ObservableCollection<ExerciseListGroup> exerciseGroups = [];

@@ -221,7 +221,8 @@ foreach (var region in Store.Regions)
         }
     });
 
-    // Each posted item is kept as posted, given a server id (or replaces the item with its id),
+    // Each posted item is kept as posted, given a server id (a new GUID, so ids stay unique across
+    // restarts of the stand-in; or it replaces the item with its id),
     // and echoed with the client's localId.
     api.MapPost("/api/v1/execution", (JsonObject body, HttpRequest request) =>
     {
@@ -234,7 +235,7 @@ foreach (var region in Store.Regions)
                 if (node is not JsonObject posted) continue;
                 var item = posted.DeepClone().AsObject();
                 item.Remove("localId");
-                string id = Str(item, "id") ?? store.NewExecutionId();
+                string id = Str(item, "id") ?? Guid.NewGuid().ToString();
                 item["id"] = id;
                 user.Executions.RemoveAll(e => Str(e.Item, "id") == id);
                 user.Executions.Add(new Execution(item, Store.Now()));
