@@ -1,3 +1,4 @@
+using PTM2.Services;
 using PTM2.ViewModels;
 
 namespace PTM2.Views;
@@ -25,5 +26,13 @@ public partial class LoginView : ContentPage
         {
             await viewModel.OnAppearing();
         }
+    }
+
+    /// <summary>
+    /// Opens the page of the external sign-in services.
+    /// </summary>
+    private async void OnExternalLoginClicked(object? sender, EventArgs e)
+    {
+        await App.GetService<NavigationService>().PushPage<ExternalLoginView>();
     }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Reflection;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -34,10 +33,7 @@ namespace PTM2.Tests
             var phone = new PhoneRun();
             Assert.StartsWith("====  (LinkEmailView)", PhoneRun.LastPage(phone.Run(SignInOnThisPhone)));
 
-            var home = Environment.GetEnvironmentVariable("HOME");
-            Environment.SetEnvironmentVariable("HOME", phone.Home);
-            var (account, token) = (new SQLiteDB().GetUserAccount(), new SQLiteDB().GetSessionToken());
-            Environment.SetEnvironmentVariable("HOME", home);
+            var (account, token) = phone.InHome(db => (db.GetUserAccount(), db.GetSessionToken()));
             Assert.Equal(("", ApiRegion.Row), (account.Email, account.AccountRegion));
             var request = new HttpRequestMessage(HttpMethod.Get, server.Url + "/row/api/v2/user");
             request.Headers.Add("Authorization", "Bearer " + token.AccessToken);
@@ -54,9 +50,6 @@ namespace PTM2.Tests
         [Fact]
         public async Task BankIdOnAnotherDeviceShowsAChangingQrCodeUntilApprovedAndCancelEndsTheOrder()
         {
-            // The server stand-in writes its certificate (what the fixture waits for) before it listens.
-            for (int i = 0; i < 50 && !(await new HttpClient().PostAsync(server.Url + "/bankid/approve", null).ContinueWith(t => t.IsCompletedSuccessfully)); i++)
-                await Task.Delay(200);
             var bankId = new BankIdService(Api(server.Url));
             var order = (await bankId.CreateAuthRequest(true))!;
             Assert.True(await order.Begin());
@@ -83,28 +76,10 @@ namespace PTM2.Tests
         [Fact]
         public void ExternalLoginViewsBankIdButtonOpensBankIdView()
         {
-            // The phone's own services are not used here: each call does nothing.
-            var app = MauiProgram.CreateMauiApp(b => b.Services.AddSingleton(DispatchProxy.Create<IAuthAppService, Absent>())
-                .AddSingleton(DispatchProxy.Create<IReminderService, Absent>()));
-#pragma warning disable CS0612
-            DependencyService.RegisterSingleton(DispatchProxy.Create<Microsoft.Maui.Controls.Internals.IFontNamedSizeService, Absent>());
-#pragma warning restore CS0612
-            var application = (Application)app.Services.GetRequiredService<IApplication>();
-            Application.Current = application;
-            // Nothing in the app leads to ExternalLoginView: it is put in a window as the phone would.
-            var view = app.Services.GetRequiredService<ExternalLoginView>();
-            typeof(Application).GetMethod("AddWindow", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(application, [new Window(new NavigationPage(view))]);
-
-            ((ExternalLoginViewModel)view.BindingContext).LoginWithBankId.Execute(null);
-
-            Assert.IsType<BankIdView>(NavigationService.Navigation!.NavigationStack.Last());
-        }
-
-        public class Absent : DispatchProxy
-        {
-            protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-                method!.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+            // Landing (United States), terms accepted, continue to LoginView; its BankID button.
+            var output = new PhoneRun().Run("tap 3", "toggle 1", "tap 2", "tap 5", "tap 7", "tap 1");
+            Assert.Contains("(ExternalLoginView) ====", output);
+            Assert.Contains("(BankIdView) ====", PhoneRun.LastPage(output));
         }
 
         [Fact]

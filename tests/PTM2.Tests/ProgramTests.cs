@@ -30,16 +30,6 @@ namespace PTM2.Tests
             return client.GetStringAsync(server.Url + "/row/api/v1/execution").Result;
         }
 
-        /// <summary>The last page shown, from its header line on (titled or not).</summary>
-        public static string Page(string output) => output[(output.LastIndexOf("\n==== ") + 1)..];
-
-        public static T InHome<T>(PhoneRun phone, Func<SQLiteDB, T> read)
-        {
-            var home = Environment.GetEnvironmentVariable("HOME");
-            Environment.SetEnvironmentVariable("HOME", phone.Home);
-            try { return read(new SQLiteDB()); }
-            finally { Environment.SetEnvironmentVariable("HOME", home); }
-        }
 
         [Fact]
         public void MenuOpensEachPageComposesTheSupportMailAndShowsTheVersion()
@@ -53,7 +43,7 @@ namespace PTM2.Tests
             Assert.Contains("(SettingsView) ====", output);
             Assert.Contains("(AccountView) ====", output);
             Assert.Contains("*** Mail app, new message\nTo: support@example.com", output);
-            Assert.Contains("(ExerciseView) ====", Page(output));
+            Assert.Contains("(ExerciseView) ====", PhoneRun.LastPage(output));
         }
 
         [Fact]
@@ -68,7 +58,7 @@ namespace PTM2.Tests
             Assert.Contains("| Squats | Knee and arm strength | 10 repeats", list);
             Assert.Contains("| Biceps curl | Knee and arm strength |", list);
             Assert.DoesNotContain("Arm circles", list);
-            Assert.Contains("(ExerciseDetailsView) ====", Page(output));
+            Assert.Contains("(ExerciseDetailsView) ====", PhoneRun.LastPage(output));
 
             var dir = Path.Combine(phone.Home, "programs", AnnaGuid);
             var cache = File.ReadAllBytes(Path.Combine(dir, Crypto.HashMd5(AnnaGuid) + ".dat"));
@@ -98,7 +88,7 @@ namespace PTM2.Tests
             Assert.Contains("(phone: reminder scheduled", saved);
             Assert.Contains("==== Biceps curl (ExerciseDetailsView) ====", saved);
 
-            var stored = InHome(phone, db => db.GetStoredExecutions()).Single(e => e.Properties.Contains("\"repeats\": 9"));
+            var stored = phone.InHome(db => db.GetStoredExecutions()).Single(e => e.Properties.Contains("\"repeats\": 9"));
             Assert.NotNull(stored.Id);
             Assert.Contains($"\"id\":\"{stored.Id}\"", ServerExecutions(server));
         }
@@ -116,7 +106,7 @@ namespace PTM2.Tests
             Assert.Contains("Shoulder mobility", all);
             Assert.Contains("==== Knee and arm strength (ProgramDetailsView) ====\n(image ", all);
             Assert.Contains("Organization\nRiverside Physio Clinic\nCreated by\nJane Smith, physiotherapist\nStart date", all);
-            Assert.Contains("==== Squats (ExerciseDetailsView) ====", Page(output));
+            Assert.Contains("==== Squats (ExerciseDetailsView) ====", PhoneRun.LastPage(output));
         }
     }
 
@@ -153,15 +143,15 @@ namespace PTM2.Tests
             Assert.Contains("(ExerciseView) ====", offline[..offline.IndexOf("> menu")]);
             Assert.Contains("==== Squats (ExerciseDetailsView) ====", offline);
             Assert.Contains("==== Biceps curl (ExerciseDetailsView) ====", offline[offline.LastIndexOf("> tap 10")..]);
-            Assert.Single(ProgramTests.InHome(phone, db => db.GetNonSynchedLocalExecutions()));
+            Assert.Single(phone.InHome(db => db.GetNonSynchedLocalExecutions()));
 
             // A restarted stand-in has forgotten the session, so the app asks for a login; the next
             // sync posts the kept exercise.
             using var server = new PtmServer();
             var back = phone.Run("wait 3", "toggle 4", "tap 5", "type 1 anna@example.com", "type 2 Passw0rd!", "tap 3", "wait 3");
 
-            Assert.Contains("(ExerciseView) ====", ProgramTests.Page(back));
-            Assert.Empty(ProgramTests.InHome(phone, db => db.GetNonSynchedLocalExecutions()));
+            Assert.Contains("(ExerciseView) ====", PhoneRun.LastPage(back));
+            Assert.Empty(phone.InHome(db => db.GetNonSynchedLocalExecutions()));
             var items = System.Text.Json.JsonDocument.Parse(ProgramTests.ServerExecutions(server)).RootElement.GetProperty("items");
             Assert.Contains(items.EnumerateArray(), e => e.GetProperty("properties").GetString()!.Contains("\"repeats\": 11"));
         }
@@ -199,7 +189,7 @@ namespace PTM2.Tests
             }
             finally { Environment.SetEnvironmentVariable("PTMSERVER_Data", null); }
 
-            var page = ProgramTests.Page(output);
+            var page = PhoneRun.LastPage(output);
             Assert.StartsWith("==== No exercises (ExerciseView) ====", page);
             Assert.Contains($"All done for today. Your next exercises are on {tomorrow:M/d/yyyy}.", page);
         }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using PTM2.Services;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,6 +21,17 @@ namespace PTM2.Tests
         /// The phone's data folder, where the app keeps its database and programs.
         /// </summary>
         public string Home { get; } = Directory.CreateTempSubdirectory("ptm2-phone-").FullName;
+
+        /// <summary>
+        /// Reads (or writes) the app's database in the phone's data folder.
+        /// </summary>
+        public T InHome<T>(Func<SQLiteDB, T> read)
+        {
+            var home = Environment.GetEnvironmentVariable("HOME");
+            Environment.SetEnvironmentVariable("HOME", Home);
+            try { return read(new SQLiteDB()); }
+            finally { Environment.SetEnvironmentVariable("HOME", home); }
+        }
 
         public string Run(params string[] commands)
         {
@@ -53,7 +65,7 @@ namespace PTM2.Tests
         /// <summary>
         /// The last page shown, from its header line on.
         /// </summary>
-        public static string LastPage(string output) => output[Math.Max(0, output.LastIndexOf("====  ("))..];
+        public static string LastPage(string output) => output[(output.LastIndexOf("\n==== ") + 1)..];
     }
 
     /// <summary>
@@ -76,6 +88,19 @@ namespace PTM2.Tests
             return port;
         }
 
+        static bool Listening(int port)
+        {
+            try
+            {
+                using var client = new System.Net.Sockets.TcpClient("127.0.0.1", port);
+                return true;
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+                return false;
+            }
+        }
+
         public PtmServer()
         {
             int http = FreePort(), https = FreePort();
@@ -91,7 +116,8 @@ namespace PTM2.Tests
             _server.OutputDataReceived += (_, e) => { lock (Output) Output.Add(e.Data ?? ""); };
             _server.BeginOutputReadLine();
             var until = DateTime.Now.AddSeconds(60);
-            while (!File.Exists(CertFile) || new FileInfo(CertFile).Length == 0)
+            // The certificate is written before the server listens.
+            while (!File.Exists(CertFile) || new FileInfo(CertFile).Length == 0 || !Listening(http))
             {
                 Assert.False(_server.HasExited || DateTime.Now > until, "the server stand-in did not start");
                 Thread.Sleep(200);

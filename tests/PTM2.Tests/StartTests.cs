@@ -12,12 +12,12 @@ namespace PTM2.Tests
             var phone = new PhoneRun();
             Assert.StartsWith("====  (LandingView)", PhoneRun.LastPage(phone.Run("show")));
 
-            var home = Environment.GetEnvironmentVariable("HOME");
-            Environment.SetEnvironmentVariable("HOME", phone.Home);
-            var db = new SQLiteDB();
-            db.SaveUserAccount(new Account { Email = "anna@example.com", Identifier = "anna@example.com", EmailVerified = true });
-            db.SaveSessionToken(new TokenResponse { AccessToken = "stored", RefreshToken = "stored", ExpiresIn = 3600 });
-            Environment.SetEnvironmentVariable("HOME", home);
+            phone.InHome(db =>
+            {
+                db.SaveUserAccount(new Account { Email = "anna@example.com", Identifier = "anna@example.com", EmailVerified = true });
+                db.SaveSessionToken(new TokenResponse { AccessToken = "stored", RefreshToken = "stored", ExpiresIn = 3600 });
+                return 0;
+            });
 
             // LoginView logs in with the stored session at once; with no server that still counts.
             Assert.Contains("(ExerciseView) ====", phone.Run("quit"));
