@@ -38,10 +38,15 @@ namespace PTM2.Services
             WeakReferenceMessenger.Default.Register<AccountResetMessage>(this);
         }
 
+        /// <summary>
+        /// Replaces the pending reminder with the next one, or only clears it when reminders are
+        /// turned off in the settings.
+        /// </summary>
         public void UpdateReminders()
         {
             ClearReminders();
-            ScheduleNextReminder();
+            if (_settingsService.Current.UseLocalReminders)
+                ScheduleNextReminder();
         }
 
         public void ClearReminders()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Maui.Controls;
+using PTM2.Backends.PtmApi.Models;
 using PTM2.Localizations;
 using PTM2.Models;
 using PTM2.Services;
@@ -17,12 +18,14 @@ namespace PTM2.ViewModels
     {
         private readonly UIServices _services;
         private readonly ReminderScheduler _reminders;
+        private readonly BackendServices _backends;
         private Layout? _remindersLayout;
 
-        public SettingsViewModel(UIServices services, ReminderScheduler reminders)
+        public SettingsViewModel(UIServices services, ReminderScheduler reminders, BackendServices backends)
         {
             _services = services;
             _reminders = reminders;
+            _backends = backends;
         }
 
         private Settings Current => _services.Settings.Current;
@@ -42,6 +45,9 @@ namespace PTM2.ViewModels
                 // which applies it.
                 Current.Language = LanguageList.GetCultureName(value);
                 _services.Settings.Save();
+                // The account's language on the server replaces the saved one at each login, so
+                // it is sent there too.
+                _ = _backends.PtmApi.UpdateUserInfo(new UserData { Language = Current.Language });
                 OnPropertyChanged("CurrentLanguage");
             }
         }
@@ -120,6 +126,7 @@ namespace PTM2.ViewModels
         {
             // This may be null when no language was saved. ChangeLanguage ignores it then.
             _services.Localization.ChangeLanguage(Current.Language);
+            OnPropertyChanged("LastReminder");
             FillReminders();
         }
 

@@ -26,6 +26,8 @@ namespace Phone
     {
         public List<Alert> Alerts { get; } = new();
 
+        public Notifications Notifications { get; } = new(loop);
+
         public void Register(MauiAppBuilder builder)
         {
             var services = builder.Services;
@@ -40,7 +42,7 @@ namespace Phone
             services.AddSingleton<ILauncher>(new BrowserApp());
             services.AddSingleton<IBrowser>(new BrowserApp());
             services.AddSingleton<IDeviceDisplay>(new Display());
-            services.AddSingleton<IReminderService>(new Notifications(loop));
+            services.AddSingleton<IReminderService>(Notifications);
             services.AddSingleton<IAuthAppService>(new BankIdApp());
 
             services.AddKeyedSingleton<Func<Page, AlertArguments, Task<bool>>>("Microsoft.Maui.Controls.DisplayAlert", (_, _) =>
@@ -148,7 +150,7 @@ namespace Phone
 
     /// <summary>
     /// Local notifications: keeps the scheduled reminders, shows each when due and hands it to the
-    /// app (ReminderReceived).
+    /// app (ReminderReceived). FireNext shows the earliest one now, so a run need not wait for it.
     /// </summary>
     sealed class Notifications(MainLoop loop) : IReminderService
     {
@@ -166,7 +168,7 @@ namespace Phone
                 _scheduled[timer] = reminder;
                 timer.Change(due > TimeSpan.Zero ? due : TimeSpan.Zero, Timeout.InfiniteTimeSpan);
             }
-            Console.WriteLine($"(phone: reminder scheduled for {reminder.EventTime:g})");
+            Console.WriteLine($"(phone: reminder scheduled for {reminder.EventTime:g}, {reminder.Badge} pending)");
             return true;
         }
 
@@ -178,6 +180,18 @@ namespace Phone
                     timer.Dispose();
                 _scheduled.Clear();
             }
+            Console.WriteLine("(phone: reminders cleared)");
+        }
+
+        /// <summary>Fires the earliest scheduled reminder now; false when none is scheduled.</summary>
+        public bool FireNext()
+        {
+            Timer? timer;
+            lock (_scheduled)
+                timer = _scheduled.OrderBy(x => x.Value.EventTime).Select(x => x.Key).FirstOrDefault();
+            if (timer != null)
+                Fire(timer);
+            return timer != null;
         }
 
         public void ReceiveNotification(ReminderNotification notification)

@@ -44,7 +44,7 @@ namespace Phone
             ((IWindow)window).Created();
             ((IWindow)window).Activated();
 
-            var screen = new Screen(window, phone.Alerts);
+            var screen = new Screen(window, phone.Alerts, phone.Notifications);
             Console.WriteLine(Screen.Help);
             return Run(loop, screen);
         }

@@ -8,9 +8,9 @@ namespace Phone
     /// <summary>
     /// Prints the page on top with its interactive elements numbered, and acts on them.
     /// </summary>
-    sealed class Screen(Window window, List<Alert> alerts)
+    sealed class Screen(Window window, List<Alert> alerts, Notifications notifications)
     {
-        public const string Help = "Commands: tap N | type N text | toggle N | pick N index | back | menu | alert yes|no|<choice> | wait S | show | quit";
+        public const string Help = "Commands: tap N | type N text | toggle N | pick N index | back | menu | alert yes|no|<choice> | remind | wait S | show | quit";
 
         /// <summary>A list item that a tap selects.</summary>
         private sealed record ListItem(SelectableItemsView List, object Item);
@@ -129,6 +129,10 @@ namespace Phone
                     break;
                 case WebView web:
                     lines.Add($"(web view {(web.Source as UrlWebViewSource)?.Url ?? web.Source?.GetType().Name})");
+                    break;
+                case PTM2.Views.Templates.BarChart chart:
+                    foreach (var bar in chart.Data?.Values ?? [])
+                        lines.Add($"(bar {chart.PropertyName} {bar.value} / target {bar.target}, {bar.executedAt.ToLocalTime():d})");
                     break;
                 case ZXing.Net.Maui.Controls.BarcodeGeneratorView code:
                     lines.Add($"(QR code: {code.Value})");
@@ -279,6 +283,10 @@ namespace Phone
                     break;
                 case "alert":
                     Answer(words.Length > 1 ? string.Join(' ', words[1..]) : "yes");
+                    break;
+                case "remind":
+                    if (!notifications.FireNext())
+                        Console.WriteLine("(no reminder is scheduled)");
                     break;
                 case "tap" or "type" or "toggle" or "pick" when target == null:
                     Console.WriteLine($"(no element {words.ElementAtOrDefault(1)} on this page)");
