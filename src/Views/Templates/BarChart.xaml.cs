@@ -214,9 +214,9 @@ public partial class BarChart : ContentView
                     Grid.SetRowSpan(realBar, 2);
                 }
 
-                ChartGrid.AddWithSpan(innerGrid, 0, ChartGrid.ColumnDefinitions.Count, 1, 1);
+                ChartGrid.AddWithSpan(innerGrid, 0, i, 1, 1);
 
-                if (ChartGrid.ColumnDefinitions.Count == 0)
+                if (ChartGrid.ColumnDefinitions.Count <= i)
                 {
                     // Add a column definition for the bar
                     ChartGrid.AddColumnDefinition(new ColumnDefinition());
