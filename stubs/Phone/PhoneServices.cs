@@ -42,6 +42,7 @@ namespace Phone
             services.AddSingleton<IDeviceDisplay>(new Display());
             services.AddSingleton<IReminderService>(new Notifications(loop));
             services.AddSingleton<IAuthAppService>(new BankIdApp());
+            services.AddSingleton(new HttpClient(new Network()));
 
             services.AddKeyedSingleton<Func<Page, AlertArguments, Task<bool>>>("Microsoft.Maui.Controls.DisplayAlert", (_, _) =>
                 async (_, a) => await Show($"{a.Title}\n{a.Message}", [a.Accept, a.Cancel],
@@ -74,6 +75,30 @@ namespace Phone
             lock (Alerts)
                 Alerts.Add(alert);
             return alert.Result.Task;
+        }
+    }
+
+    /// <summary>
+    /// The phone's network: counts the app's requests under way, so the phone waits for their
+    /// answers before it takes the next command.
+    /// </summary>
+    sealed class Network() : DelegatingHandler(new HttpClientHandler())
+    {
+        private static int _inFlight;
+
+        public static bool Busy => Volatile.Read(ref _inFlight) > 0;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Interlocked.Increment(ref _inFlight);
+            try
+            {
+                return await base.SendAsync(request, cancellationToken);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _inFlight);
+            }
         }
     }
 

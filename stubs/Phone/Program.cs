@@ -50,8 +50,9 @@ namespace Phone
         }
 
         /// <summary>
-        /// The main thread: runs the app's work; once it has been idle a moment after a command,
-        /// shows the page and takes the next command. A new page or alert is shown when it comes.
+        /// The main thread: runs the app's work; once it has been idle a moment after a command, with
+        /// no request of the app under way, shows the page and takes the next command. A new page or
+        /// alert is shown when it comes.
         /// </summary>
         private static int Run(MainLoop loop, Screen screen)
         {
@@ -84,7 +85,7 @@ namespace Phone
 
             while (true)
             {
-                if (loop.RunOne(TimeSpan.FromMilliseconds(300)) || DateTime.Now < waitUntil)
+                if (loop.RunOne(TimeSpan.FromMilliseconds(300)) || DateTime.Now < waitUntil || Network.Busy)
                     continue;
                 if (ended)
                     return 0;

@@ -1,9 +1,121 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text;
 using Xunit;
 
 namespace PTM2.Tests
 {
     public class AccountTests(PtmServer server) : IClassFixture<PtmServer>
     {
+        /// <summary>From the landing page: read and accept the terms, continue to LoginView.</summary>
+        static readonly string[] ToLogin = ["tap 3", "toggle 1", "tap 2", "tap 5"];
+
+        static readonly HttpClient Http = new();
+
+        static string[] Login(string email, string password = "secret1") =>
+            [.. ToLogin, "type 1 " + email, "type 2 " + password, "tap 3"];
+
+        /// <summary>
+        /// Runs the phone as PhoneRun does, against the server at url (the fixture's unless given), and
+        /// does between once the first commands are done and the phone shows the text shows (when
+        /// given): the phone waits for its next command meanwhile.
+        /// </summary>
+        static string Drive(PhoneRun phone, string[] first, Action between, string[] then, string? url = null, string? shows = null)
+        {
+            var server = PtmServer.Current!;
+            url ??= server.Url;
+            var start = new ProcessStartInfo("dotnet", [PhoneRun.StubDll("Phone")])
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            start.Environment["PTM2_HOME"] = phone.Home;
+            start.Environment["LANG"] = "en_US.UTF-8";
+            start.Environment["SSL_CERT_FILE"] = server.CertFile;
+            start.Environment["PHONE_SERVER"] = url;
+            start.Environment["PTM2_PtmApi__Servers__0__Url"] = url + "/row";
+            start.Environment["PTM2_PtmApi__Servers__1__Url"] = url + "/usa";
+            start.Environment["PTM2_Bellato__Gateways__Row"] = server.Gateway;
+            start.Environment["PTM2_Bellato__Gateways__Usa"] = server.Gateway;
+            using var process = Process.Start(start)!;
+            var output = new StringBuilder();
+            process.StandardInput.Write(string.Join("\n", first) + "\n");
+            process.StandardInput.Flush();
+            // Each command is echoed as it is taken; the page shown after it ends with "====". Until
+            // the text is shown, the phone is asked to show the page again.
+            int echoed = 0, sent = first.Length;
+            string page = "";
+            while (true)
+            {
+                string? line = process.StandardOutput.ReadLine();
+                Assert.NotNull(line);
+                output.AppendLine(line);
+                if (line.StartsWith("> "))
+                    echoed++;
+                page = line.StartsWith("> ") ? "" : page + line + "\n";
+                if (echoed < sent || line != "====")
+                    continue;
+                if (page.Contains(shows ?? ""))
+                    break;
+                Assert.True(sent < first.Length + 100, "not shown: " + shows);
+                process.StandardInput.Write("show\n");
+                process.StandardInput.Flush();
+                sent++;
+            }
+            between();
+            process.StandardInput.Write(string.Join("\n", then) + "\n");
+            process.StandardInput.Close();
+            output.Append(process.StandardOutput.ReadToEnd());
+            if (!process.WaitForExit(180_000))
+                process.Kill(true);
+            return output.ToString();
+        }
+
+        /// <summary>
+        /// The link in the last mail the server printed to the address, once it has printed count
+        /// mails there (its output arrives a moment after it answers).
+        /// </summary>
+        string MailLink(string email, int count = 1)
+        {
+            string header = $"----- e-mail to {email} -----";
+            for (var until = DateTime.Now.AddSeconds(10); ; Thread.Sleep(100))
+            {
+                lock (server.Output)
+                {
+                    var link = server.Output.Skip(server.Output.LastIndexOf(header)).FirstOrDefault(l => l.StartsWith("http"));
+                    if (server.Output.Count(l => l == header) >= count && link != null)
+                        return link;
+                }
+                Assert.True(DateTime.Now < until, $"no mail {count} to {email}");
+            }
+        }
+
+        /// <summary>A verified user in the rest-of-world region, password secret1.</summary>
+        void NewUser(string email)
+        {
+            var created = Http.PostAsJsonAsync(server.Url + "/row/api/v2/user", new { email, password = "secret1", language = "en" }).Result;
+            Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+            Assert.Equal(HttpStatusCode.OK, Http.GetAsync(MailLink(email)).Result.StatusCode);
+        }
+
+        /// <summary>A password grant at the rest-of-world server: the access token, or null when refused.</summary>
+        string? Token(string email)
+        {
+            var body = new StringContent($"grant_type=password&username={Uri.EscapeDataString(email)}&password=secret1&client_id=x");
+            var response = Http.PostAsync(server.Url + "/row/api/v2/token", body).Result;
+            return response.IsSuccessStatusCode
+                ? System.Text.Json.JsonDocument.Parse(response.Content.ReadAsStringAsync().Result).RootElement.GetProperty("access_token").GetString()
+                : null;
+        }
+
+        static string StoredToken(PhoneRun phone)
+        {
+            using var db = new SQLite.SQLiteConnection(Path.Combine(phone.Home, "db.sqlite"));
+            return db.ExecuteScalar<string>("SELECT AccessToken FROM TokenResponse");
+        }
+
         [Fact]
         public void EmailLoginOfAVerifiedUserOpensTheMainPage()
         {
@@ -11,6 +123,156 @@ namespace PTM2.Tests
                 "type 1 anna@example.com", "type 2 Passw0rd!", "tap 3");
 
             Assert.Contains("(ExerciseView)", PhoneRun.LastPage(output));
+        }
+
+        [Fact]
+        public void EmailLoginWithAWrongPasswordAlertsAndAnUnverifiedUserIsAskedToConfirm()
+        {
+            var output = new PhoneRun().Run([.. Login("anna@example.com", "wrong"), "alert yes",
+                "type 1 ben@example.com", "type 2 Passw0rd!", "tap 3"]);
+
+            Assert.Contains("Wrong e-mail address or password.", output);
+            Assert.StartsWith("==== Confirm account (ConfirmAccountView)", PhoneRun.LastPage(output));
+        }
+
+        [Fact]
+        public void WithTheServerDownLoginAndPasswordResetAlertTheFailure()
+        {
+            var output = Drive(new PhoneRun(), [.. Login("anna@example.com", "Passw0rd!"), "alert yes",
+                "tap 4", "alert yes", "alert yes"], () => { }, [], "http://127.0.0.1:1");
+
+            Assert.Contains("Could not connect to the server.", output);
+            Assert.Contains("The reset link could not be sent.", output);
+        }
+
+        [Fact]
+        public void TheStoredSessionLogsInOnTheNextStartAndARefusedOneGoesToLanding()
+        {
+            var phone = new PhoneRun();
+            phone.Run(Login("anna@example.com", "Passw0rd!"));
+
+            var next = phone.Run("show");
+            Assert.DoesNotContain("Password:", next);
+            Assert.Contains("(ExerciseView)", PhoneRun.LastPage(next));
+
+            using (var db = new SQLite.SQLiteConnection(Path.Combine(phone.Home, "db.sqlite")))
+                db.Execute("UPDATE TokenResponse SET AccessToken = ?, RefreshToken = ?", "refused", "refused");
+            Assert.StartsWith("====  (LandingView)", PhoneRun.LastPage(phone.Run("show")));
+        }
+
+        [Fact]
+        public void ForgotPasswordChecksTheAddressAndSendsTheResetMail()
+        {
+            var output = new PhoneRun().Run([.. ToLogin, "type 1 anna@", "tap 4", "alert yes",
+                "type 1 anna@example.com", "tap 4", "alert yes", "alert yes",
+                "type 1 nobody@example.com", "tap 4", "alert yes", "alert yes"]);
+
+            Assert.Contains("Enter a valid e-mail address.", output);
+            Assert.Contains("Send a password reset link to anna@example.com?", output);
+            Assert.Contains("A password reset link was sent to anna@example.com.", output);
+            Assert.Contains("/row/reset-password?token=", MailLink("anna@example.com"));
+            Assert.Contains("No account was found with this e-mail address.", output);
+        }
+
+        [Fact]
+        public void CreateAccountChecksTheFormThenSignsUpInTheChosenRegion()
+        {
+            var output = new PhoneRun().Run([.. ToLogin, "tap 5", "type 1 new@", "type 2 abc", "tap 3",
+                "type 1 anna@example.com", "type 2 secret1", "tap 3",
+                "type 1 signup@example.com", "tap 3", "tap 2", "tap 3", "back"]);
+
+            Assert.Contains("The e-mail address is not valid.", output);
+            Assert.Contains("The password does not meet the requirements.", output);
+            Assert.Contains("An account with this e-mail address already exists.", output);
+            // The phone's country (United States) preselects the USA; the user picks the rest of the world.
+            Assert.Contains("Your data will be stored in the USA.", output);
+            Assert.Contains("Your data will be stored in the EU.", output);
+            Assert.Contains("(ConfirmAccountView)", output);
+            Assert.StartsWith("==== Log in (LoginView)", PhoneRun.LastPage(output));
+            Assert.Contains("/row/verify-email?token=", MailLink("signup@example.com"));
+        }
+
+        [Fact]
+        public void SignUpRefusedByTheServerAlerts()
+        {
+            var output = Drive(new PhoneRun(), [.. ToLogin, "tap 5", "type 1 race@example.com", "type 2 secret1", "tap 3"],
+                () => NewUser("race@example.com"), ["tap 3"]);
+
+            Assert.Contains("(ChooseRegionView)", output);
+            Assert.Contains("The account could not be created.", PhoneRun.LastPage(output));
+        }
+
+        [Fact]
+        public void ConfirmAccountThroughTheMailedLinkThenLogsIn()
+        {
+            var output = Drive(new PhoneRun(), [.. ToLogin, "tap 5", "type 1 confirm@example.com", "type 2 secret1",
+                    "tap 3", "tap 2", "tap 3", "tap 1", "alert yes", "tap 2", "alert yes", "alert yes"],
+                () => Assert.Equal(HttpStatusCode.OK, Http.GetAsync(MailLink("confirm@example.com", 2)).Result.StatusCode),
+                ["tap 1"]);
+
+            Assert.Contains("Your e-mail address is not confirmed yet.", output);
+            Assert.Contains("A confirmation e-mail was sent to confirm@example.com.", output);
+            Assert.Contains("(ExerciseView)", PhoneRun.LastPage(output));
+        }
+
+        [Fact]
+        public void LogOutOfAnUnconfirmedAccountWithASessionOffersToDeleteIt()
+        {
+            NewUser("linked@example.com");
+            var phone = new PhoneRun();
+            phone.Run(Login("linked@example.com"));
+            // The account takes a new address elsewhere, not yet confirmed; the session stays.
+            var link = new HttpRequestMessage(HttpMethod.Post, server.Url + "/row/api/v2/user/link")
+            {
+                Content = JsonContent.Create(new { email = "unconfirmed@example.com", password = (string?)null })
+            };
+            link.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token("linked@example.com"));
+            Assert.Equal(HttpStatusCode.NoContent, Http.SendAsync(link).Result.StatusCode);
+
+            var output = phone.Run("tap 3", "alert yes");
+
+            Assert.Contains("(ConfirmAccountView)", output);
+            Assert.Contains("Your account is not confirmed yet. Do you want to delete it?", output);
+            Assert.StartsWith("====  (LandingView)", PhoneRun.LastPage(output));
+            Assert.Null(Token("unconfirmed@example.com"));
+        }
+
+        [Fact]
+        public void AccountPageShowsTheAccountAndLogsOutOrDeletesIt()
+        {
+            NewUser("page@example.com");
+            var output = new PhoneRun().Run([.. Login("page@example.com"), "menu", "tap 4", "tap 3", "back",
+                "tap 1", "toggle 1", "tap 2", "alert no", "toggle 1", "back", "tap 2", "alert yes"]);
+
+            var account = output[output.IndexOf("==== Account (AccountView)")..];
+            Assert.Contains("page@example.com", account);
+            Assert.Contains("Region: Rest of the world", account);
+            Assert.Contains("Your data is stored in the EU.", account);
+            Assert.Contains("(SavedUserInfoView)", output);
+            Assert.Contains("your account will be deleted", output);
+            Assert.Contains("Do you want to log out?", output);
+            Assert.StartsWith("====  (LandingView)", PhoneRun.LastPage(output));
+            Assert.NotNull(Token("page@example.com"));
+
+            output = new PhoneRun().Run([.. Login("page@example.com"), "menu", "tap 4", "tap 4", "alert yes"]);
+            Assert.StartsWith("====  (LandingView)", PhoneRun.LastPage(output));
+            Assert.Null(Token("page@example.com"));
+        }
+
+        [Fact]
+        public void ARefusedTokenEndsTheSessionWithTheAlert()
+        {
+            var phone = new PhoneRun();
+            var output = Drive(phone, Login("anna@example.com", "Passw0rd!"), () =>
+            {
+                var logout = new HttpRequestMessage(HttpMethod.Delete, server.Url + "/row/api/v2/token");
+                logout.Headers.Authorization = new AuthenticationHeaderValue("Bearer", StoredToken(phone));
+                Assert.Equal(HttpStatusCode.OK, Http.SendAsync(logout).Result.StatusCode);
+            }, ["tap 1", "alert yes"], shows: "# Next");
+
+            Assert.Contains("Session expired", output);
+            Assert.StartsWith("====  (LandingView)", PhoneRun.LastPage(output));
+            Assert.StartsWith("====  (LandingView)", PhoneRun.LastPage(phone.Run("show")));
         }
     }
 }

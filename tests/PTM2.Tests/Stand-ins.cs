@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -53,7 +54,8 @@ namespace PTM2.Tests
         /// <summary>
         /// The last page shown, from its header line on.
         /// </summary>
-        public static string LastPage(string output) => output[Math.Max(0, output.LastIndexOf("====  ("))..];
+        public static string LastPage(string output) =>
+            output[Regex.Match(output, @"^==== .*\(\w+\) ====$", RegexOptions.Multiline | RegexOptions.RightToLeft).Index..];
     }
 
     /// <summary>
