@@ -33,7 +33,10 @@ namespace PTM2.Tests
             finally { Environment.SetEnvironmentVariable("HOME", home); }
         }
 
-        public string Run(params string[] commands)
+        /// <summary>
+        /// The phone's process, pointed at the server stand-in (at url instead, when given).
+        /// </summary>
+        public ProcessStartInfo StartInfo(string? url = null)
         {
             var start = new ProcessStartInfo("dotnet", [StubDll("Phone")])
             {
@@ -45,13 +48,20 @@ namespace PTM2.Tests
             start.Environment["LANG"] = "en_US.UTF-8";
             if (PtmServer.Current is { } server)
             {
+                url ??= server.Url;
                 start.Environment["SSL_CERT_FILE"] = server.CertFile;
-                start.Environment["PHONE_SERVER"] = server.Url;
-                start.Environment["PTM2_PtmApi__Servers__0__Url"] = server.Url + "/row";
-                start.Environment["PTM2_PtmApi__Servers__1__Url"] = server.Url + "/usa";
+                start.Environment["PHONE_SERVER"] = url;
+                start.Environment["PTM2_PtmApi__Servers__0__Url"] = url + "/row";
+                start.Environment["PTM2_PtmApi__Servers__1__Url"] = url + "/usa";
                 start.Environment["PTM2_Bellato__Gateways__Row"] = server.Gateway;
                 start.Environment["PTM2_Bellato__Gateways__Usa"] = server.Gateway;
             }
+            return start;
+        }
+
+        public string Run(params string[] commands)
+        {
+            var start = StartInfo();
             using var phone = Process.Start(start)!;
             var error = phone.StandardError.ReadToEndAsync();
             phone.StandardInput.Write(string.Join("\n", commands) + "\n");
