@@ -133,11 +133,7 @@ namespace PTM2.ViewModels
         private void SaveAndReschedule(string propertyName)
         {
             _services.Settings.Save();
-
-            if (Current.UseLocalReminders)
-                _reminders.UpdateReminders();
-            else
-                _reminders.ClearReminders();
+            _reminders.UpdateReminders();
 
             OnPropertyChanged(propertyName);
             OnPropertyChanged("LastReminder");

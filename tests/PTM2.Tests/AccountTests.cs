@@ -9,13 +9,11 @@ namespace PTM2.Tests
 {
     public class AccountTests(PtmServer server) : IClassFixture<PtmServer>
     {
-        /// <summary>From the landing page: read and accept the terms, continue to LoginView.</summary>
-        static readonly string[] ToLogin = ["tap 3", "toggle 1", "tap 2", "tap 5"];
-
         static readonly HttpClient Http = new();
 
-        static string[] Login(string email, string password = "secret1") =>
-            [.. ToLogin, "type 1 " + email, "type 2 " + password, "tap 3"];
+        static readonly string[] ToLogin = PhoneRun.ToLogin;
+
+        static string[] Login(string email, string password = "secret1") => PhoneRun.Login(email, password);
 
         /// <summary>
         /// Runs the phone as PhoneRun does, against the server at url (the fixture's unless given), and
@@ -88,22 +86,14 @@ namespace PTM2.Tests
         }
 
         /// <summary>A password grant at the rest-of-world server: the access token, or null when refused.</summary>
-        string? Token(string email)
-        {
-            var body = new StringContent($"grant_type=password&username={Uri.EscapeDataString(email)}&password=secret1&client_id=x");
-            var response = Http.PostAsync(server.Url + "/row/api/v2/token", body).Result;
-            return response.IsSuccessStatusCode
-                ? System.Text.Json.JsonDocument.Parse(response.Content.ReadAsStringAsync().Result).RootElement.GetProperty("access_token").GetString()
-                : null;
-        }
+        string? Token(string email) => server.Token(email, "secret1");
 
         static string StoredToken(PhoneRun phone) => phone.InHome(db => db.GetSessionToken().AccessToken);
 
         [Fact]
         public void EmailLoginOfAVerifiedUserOpensTheMainPage()
         {
-            var output = new PhoneRun().Run("tap 3", "toggle 1", "tap 2", "tap 5",
-                "type 1 anna@example.com", "type 2 Passw0rd!", "tap 3");
+            var output = new PhoneRun().Run(Login("anna@example.com", "Passw0rd!"));
 
             Assert.Contains("(ExerciseView)", PhoneRun.LastPage(output));
         }

@@ -16,7 +16,7 @@ namespace PTM2.Tests
     public class BankIdTests(PtmServer server) : IClassFixture<PtmServer>
     {
         /// <summary>Landing page: Sweden, terms accepted, continue (opens BankIdView).</summary>
-        static readonly string[] ToBankId = ["tap 2", "tap 117", "tap 3", "toggle 1", "tap 2", "tap 5"];
+        static readonly string[] ToBankId = ["tap 2", "tap 117", .. PhoneRun.ToLogin];
 
         /// <summary>Signs in with the BankID app on this phone; ends on LinkEmailView.</summary>
         static readonly string[] SignInOnThisPhone = [.. ToBankId, "tap 2", "wait 5", "wait 2"];
@@ -77,7 +77,7 @@ namespace PTM2.Tests
         public void ExternalLoginViewsBankIdButtonOpensBankIdView()
         {
             // Landing (United States), terms accepted, continue to LoginView; its BankID button.
-            var output = new PhoneRun().Run("tap 3", "toggle 1", "tap 2", "tap 5", "tap 7", "tap 1");
+            var output = new PhoneRun().Run([.. PhoneRun.ToLogin, "tap 7", "tap 1"]);
             Assert.Contains("(ExternalLoginView) ====", output);
             Assert.Contains("(BankIdView) ====", PhoneRun.LastPage(output));
         }

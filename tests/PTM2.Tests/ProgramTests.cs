@@ -16,17 +16,13 @@ namespace PTM2.Tests
     {
         public const string AnnaGuid = "5d0c3b8e-2f6a-4b71-9c3d-7e1a2b4c6d80";
 
-        public static readonly string[] Login =
-            ["tap 3", "toggle 1", "tap 2", "tap 5", "type 1 anna@example.com", "type 2 Passw0rd!", "tap 3", "wait 5"];
+        public static readonly string[] Login = [.. PhoneRun.Login("anna@example.com", "Passw0rd!"), "wait 5"];
 
         /// <summary>What the server holds of Anna's executions, as JSON.</summary>
         public static string ServerExecutions(PtmServer server)
         {
             using var client = new HttpClient();
-            var token = client.PostAsync(server.Url + "/row/api/v2/token",
-                new StringContent("grant_type=password&username=anna@example.com&password=Passw0rd!")).Result;
-            var json = System.Text.Json.JsonDocument.Parse(token.Content.ReadAsStringAsync().Result);
-            client.DefaultRequestHeaders.Authorization = new("Bearer", json.RootElement.GetProperty("access_token").GetString());
+            client.DefaultRequestHeaders.Authorization = new("Bearer", server.Token("anna@example.com", "Passw0rd!"));
             return client.GetStringAsync(server.Url + "/row/api/v1/execution").Result;
         }
 

@@ -10,7 +10,7 @@ namespace PTM2.Tests
     public class ResultsSettingsTests(PtmServer server) : IClassFixture<PtmServer>
     {
         static readonly CultureInfo English = new("en-US");
-        static string[] Login(string user) => ["tap 3", "toggle 1", "tap 2", "tap 5", $"type 1 {user}@example.com", "type 2 Passw0rd!", "tap 3", "wait 3"];
+        static string[] Login(string user) => [.. PhoneRun.Login($"{user}@example.com", "Passw0rd!"), "wait 3"];
 
         [Fact]
         public void ResultsChartEachExecutionAgainstTheTargetOfItsWeekday()

@@ -18,6 +18,17 @@ namespace PTM2.Tests
             "../../../../../stubs", project, "bin", Configuration, "net10.0", project + ".dll"));
 
         /// <summary>
+        /// From the landing page: read and accept the terms, continue to LoginView.
+        /// </summary>
+        public static readonly string[] ToLogin = ["tap 3", "toggle 1", "tap 2", "tap 5"];
+
+        /// <summary>
+        /// From the landing page: log in with e-mail and password.
+        /// </summary>
+        public static string[] Login(string email, string password) =>
+            [.. ToLogin, "type 1 " + email, "type 2 " + password, "tap 3"];
+
+        /// <summary>
         /// The phone's data folder, where the app keeps its database and programs.
         /// </summary>
         public string Home { get; } = Directory.CreateTempSubdirectory("ptm2-phone-").FullName;
@@ -133,6 +144,19 @@ namespace PTM2.Tests
                 Thread.Sleep(200);
             }
             Current = this;
+        }
+
+        /// <summary>
+        /// A password grant at the rest-of-world server: the access token, or null when refused.
+        /// </summary>
+        public string? Token(string email, string password)
+        {
+            using var client = new HttpClient();
+            var body = new StringContent($"grant_type=password&username={Uri.EscapeDataString(email)}&password={password}&client_id=x");
+            var response = client.PostAsync(Url + "/row/api/v2/token", body).Result;
+            return response.IsSuccessStatusCode
+                ? System.Text.Json.JsonDocument.Parse(response.Content.ReadAsStringAsync().Result).RootElement.GetProperty("access_token").GetString()
+                : null;
         }
 
         /// <summary>
