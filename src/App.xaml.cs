@@ -28,6 +28,12 @@ public partial class App : Application
     {
         base.OnStart();
 
+        // The offline programs are decrypted with the stored account's key, also when this start
+        // opens LandingView.
+        var account = GetService<SQLiteDB>().GetUserAccount();
+        if (account != null)
+            GetService<AccountManager>().Current = account;
+
         await GetService<PTManager>().LoadOfflinePrograms();
 
         var localeService = GetService<LocaleService>();

@@ -167,6 +167,12 @@ namespace PTM2.Services
             }
         }
 
+        /// <summary>
+        /// False while the session token is kept in memory only; a token that replaces it is kept
+        /// the same way.
+        /// </summary>
+        public bool SessionTokenRemembered => _singleSessionToken == null;
+
         public int RemoveSessionToken()
         {
             _singleSessionToken = null;

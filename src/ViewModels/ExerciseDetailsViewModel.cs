@@ -908,7 +908,7 @@ namespace PTM2.ViewModels
                         ExecutedAt = TimeUtils.DateTimeToUnixTimestamp(ExerciseExecutionDateTime.ToUniversalTime()),
                         DateTimeOffset = (long)dto.Offset.TotalSeconds,
                         ExerciseId = ActiveExercise.Id,
-                        ProgramId = _ptManager.User.ActiveProgram.Guid,
+                        ProgramId = ActiveExercise.Guid,
                         Properties = GeneratePropertyString(),
                         FdNumber = ActiveExercise.FdNumber
                     }

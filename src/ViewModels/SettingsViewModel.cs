@@ -88,6 +88,13 @@ namespace PTM2.ViewModels
             get => Current.NotifyBetweenStartTime;
             set
             {
+                // The scheduler refuses a window that ends at or before its start: such a value is
+                // not kept, and the picker shows the previous one again.
+                if (value >= Current.NotifyBetweenEndTime)
+                {
+                    OnPropertyChanged("NotifyBetweenStartTime");
+                    return;
+                }
                 Current.NotifyBetweenStartTime = value;
                 SaveAndReschedule("NotifyBetweenStartTime");
             }
@@ -98,6 +105,11 @@ namespace PTM2.ViewModels
             get => Current.NotifyBetweenEndTime;
             set
             {
+                if (value <= Current.NotifyBetweenStartTime)
+                {
+                    OnPropertyChanged("NotifyBetweenEndTime");
+                    return;
+                }
                 Current.NotifyBetweenEndTime = value;
                 SaveAndReschedule("NotifyBetweenEndTime");
             }

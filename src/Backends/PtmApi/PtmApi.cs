@@ -93,7 +93,7 @@ namespace PTM2.Backends.PtmApi
                 token = await GetTokenWithRefreshToken(token.RefreshToken);
                 if (token != null && token.AccessToken != null)
                 {
-                    _db.SaveSessionToken(token, true);
+                    _db.SaveSessionToken(token, _db.SessionTokenRemembered);
 
                     // A request message cannot be sent twice, so a new one is built around the
                     // same content, URI and headers.
@@ -499,7 +499,7 @@ namespace PTM2.Backends.PtmApi
 
                 if (token.StatusCode == HttpStatusCode.OK)
                 {
-                    _db.SaveSessionToken(token, true);
+                    _db.SaveSessionToken(token, _db.SessionTokenRemembered);
                     return (LoginResult.Success, server.Region);
                 }
 
@@ -617,13 +617,16 @@ namespace PTM2.Backends.PtmApi
 
         /// <summary>
         /// An address free in every region has no account, so an alert is shown and Available is
-        /// returned without a request. ServerUrl uses the region where the address was found
-        /// reserved.
+        /// returned without a request. The request goes to the region where the address was found
+        /// reserved; CheckEmailAvailability moves CurrentRegion, so it is put back for the session.
         /// </summary>
         public async Task<EmailAvailability> RequestPasswordReset(string email)
         {
             EmailData emailInfo = new() { Email = email };
+            var region = CurrentRegion;
             var availability = await CheckEmailAvailability(email);
+            var url = ServerUrl + "/api/v2/password/request-reset";
+            CurrentRegion = region;
             if (availability == EmailAvailability.Available)
             {
                 MainThread.BeginInvokeOnMainThread(async () =>  {
@@ -635,7 +638,6 @@ namespace PTM2.Backends.PtmApi
 
             if (availability == EmailAvailability.Reserved)
             {
-                var url = ServerUrl + "/api/v2/password/request-reset";
                 var request = new HttpRequestMessage(HttpMethod.Post, url)
                 {
                     Content = new StringContent(JsonConvert.SerializeObject(emailInfo), Encoding.UTF8,
