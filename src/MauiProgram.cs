@@ -77,8 +77,6 @@ namespace PTM2
             builder.Services.AddTransient<LandingView>();
             builder.Services.AddTransient<LoginView>();
             builder.Services.AddTransient<MainPage>();
-            builder.Services.AddTransient<FlyoutMenuView>();
-            builder.Services.AddTransient<ExerciseView>();
             builder.Services.AddTransient<ExerciseDetailsView>();
             builder.Services.AddTransient<ResultsView>();
             builder.Services.AddTransient<ProgramView>();

@@ -1,8 +1,6 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text;
 using Xunit;
 
 namespace PTM2.Tests
@@ -16,47 +14,11 @@ namespace PTM2.Tests
         static string[] Login(string email, string password = "secret1") => PhoneRun.Login(email, password);
 
         /// <summary>
-        /// Runs the phone as PhoneRun does, against the server at url (the fixture's unless given), and
-        /// does between once the first commands are done and the phone shows the text shows (when
-        /// given): the phone waits for its next command meanwhile.
+        /// Runs the phone against the server at url (the fixture's unless given), and does between
+        /// once the first commands are done and the page shows the text shows (when given).
         /// </summary>
-        static string Drive(PhoneRun phone, string[] first, Action between, string[] then, string? url = null, string? shows = null)
-        {
-            var start = phone.StartInfo(url);
-            start.RedirectStandardError = false;
-            using var process = Process.Start(start)!;
-            var output = new StringBuilder();
-            process.StandardInput.Write(string.Join("\n", first) + "\n");
-            process.StandardInput.Flush();
-            // Each command is echoed as it is taken; the page shown after it ends with "====". Until
-            // the text is shown, the phone is asked to show the page again.
-            int echoed = 0, sent = first.Length;
-            string page = "";
-            while (true)
-            {
-                string? line = process.StandardOutput.ReadLine();
-                Assert.NotNull(line);
-                output.AppendLine(line);
-                if (line.StartsWith("> "))
-                    echoed++;
-                page = line.StartsWith("> ") ? "" : page + line + "\n";
-                if (echoed < sent || line != "====")
-                    continue;
-                if (page.Contains(shows ?? ""))
-                    break;
-                Assert.True(sent < first.Length + 100, "not shown: " + shows);
-                process.StandardInput.Write("show\n");
-                process.StandardInput.Flush();
-                sent++;
-            }
-            between();
-            process.StandardInput.Write(string.Join("\n", then) + "\n");
-            process.StandardInput.Close();
-            output.Append(process.StandardOutput.ReadToEnd());
-            if (!process.WaitForExit(180_000))
-                process.Kill(true);
-            return output.ToString();
-        }
+        static string Drive(PhoneRun phone, string[] first, Action between, string[] then, string? url = null, string? shows = null) =>
+            phone.Drive(url, (first, shows ?? "", between), (then, "", null));
 
         /// <summary>
         /// The link in the last mail the server printed to the address, once it has printed count
@@ -148,6 +110,23 @@ namespace PTM2.Tests
         }
 
         [Fact]
+        public void AfterAResetRequestFromLinkEmailTheSessionLogsOutInItsOwnRegion()
+        {
+            var phone = new PhoneRun();
+            phone.Run(BankIdTests.SignInOnThisPhone);
+            string token = StoredToken(phone);
+
+            // Use an existing account, forgot password for an address no region has, back, log out.
+            var output = phone.Run("tap 2", "type 1 nobody@example.com", "tap 3", "alert yes", "alert yes", "tap 5", "tap 3");
+
+            Assert.Contains("No account was found with this e-mail address.", output);
+            Assert.StartsWith("====  (LandingView)", PhoneRun.LastPage(output));
+            var user = new HttpRequestMessage(HttpMethod.Get, server.Url + "/row/api/v2/user");
+            user.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            Assert.Equal(HttpStatusCode.Unauthorized, Http.SendAsync(user).Result.StatusCode);
+        }
+
+        [Fact]
         public void CreateAccountChecksTheFormThenSignsUpInTheChosenRegion()
         {
             var output = new PhoneRun().Run([.. ToLogin, "tap 5", "type 1 new@", "type 2 abc", "tap 3",
@@ -207,7 +186,8 @@ namespace PTM2.Tests
             Assert.Contains("(ConfirmAccountView)", output);
             Assert.Contains("Your account is not confirmed yet. Do you want to delete it?", output);
             Assert.StartsWith("====  (LandingView)", PhoneRun.LastPage(output));
-            Assert.Null(Token("unconfirmed@example.com"));
+            var status = Http.PostAsJsonAsync(server.Url + "/row/api/v2/email/status", new { email = "unconfirmed@example.com" }).Result;
+            Assert.Contains("available", status.Content.ReadAsStringAsync().Result);
         }
 
         [Fact]

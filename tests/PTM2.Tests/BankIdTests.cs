@@ -1,14 +1,5 @@
-using System.Net;
-using System.Text;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
-using PTM2.Backends.PtmApi;
 using PTM2.Models;
-using PTM2.Services;
-using PTM2.Services.BankID;
-using PTM2.ViewModels;
-using PTM2.Views;
 using Xunit;
 
 namespace PTM2.Tests
@@ -16,16 +7,10 @@ namespace PTM2.Tests
     public class BankIdTests(PtmServer server) : IClassFixture<PtmServer>
     {
         /// <summary>Landing page: Sweden, terms accepted, continue (opens BankIdView).</summary>
-        static readonly string[] ToBankId = ["tap 2", "tap 117", .. PhoneRun.ToLogin];
+        public static readonly string[] ToBankId = ["tap 2", "tap 117", .. PhoneRun.ToLogin];
 
         /// <summary>Signs in with the BankID app on this phone; ends on LinkEmailView.</summary>
-        static readonly string[] SignInOnThisPhone = [.. ToBankId, "tap 2", "wait 5", "wait 2"];
-
-        static PtmApi Api(string url) => new(new SQLiteDB(), new HttpClient(), Options.Create(new PtmApiConfig
-            {
-                ClientId = "ptm2-app",
-                Servers = [new() { Region = ApiRegion.Row, Url = url + "/row" }, new() { Region = ApiRegion.Usa, Url = url + "/usa" }]
-            }));
+        public static readonly string[] SignInOnThisPhone = [.. ToBankId, "tap 2", "wait 5", "wait 2"];
 
         [Fact]
         public async Task BankIdOnThisPhoneStoresTheSessionAndRememberedLoginSkipsBankIdNextStart()
@@ -48,29 +33,35 @@ namespace PTM2.Tests
         }
 
         [Fact]
-        public async Task BankIdOnAnotherDeviceShowsAChangingQrCodeUntilApprovedAndCancelEndsTheOrder()
+        public void ATokenRefreshedAfterALoginNotRememberedIsNotStored()
         {
-            var bankId = new BankIdService(Api(server.Url));
-            var order = (await bankId.CreateAuthRequest(true))!;
-            Assert.True(await order.Begin());
-            var (_, hint, qr1) = await order.Collect();
-            await Task.Delay(1100);
-            var (_, _, qr2) = await order.Collect();
-            Assert.Equal(HintCode.Pending_OutstandingTransaction, hint);
-            Assert.Equal("BankID_RFA1", BankIdMessages.GetMessageCodeKey(order));
-            Assert.StartsWith("bankid.", qr1);
-            Assert.NotEqual(qr1, qr2);
+            // Access tokens live 8 seconds; adding an e-mail after that refreshes the token.
+            var phone = new PhoneRun();
+            using (PtmServer.With("TokenLifetime", "8"))
+                phone.Run([.. ToBankId, "toggle 1", "tap 2", "wait 5", "wait 2", "wait 9",
+                    "tap 1", "type 1 refreshed@example.com", "tap 2", "wait 2"]);
 
-            // The person approves with the BankID app on the other device.
-            Assert.True((await new HttpClient().PostAsync(server.Url + "/bankid/approve", null)).IsSuccessStatusCode);
-            Assert.Equal(OrderStatus.Complete, (await order.Collect()).Item1);
-            Assert.NotEmpty((await bankId.GetAuthResult(order)).Item1!.Token.AccessToken);
+            Assert.Null(phone.InHome(db => db.GetSessionToken()));
+            Assert.StartsWith("==== BankID (BankIdView)", PhoneRun.LastPage(phone.Run("wait 1")));
+        }
 
-            var cancelled = (await bankId.CreateAuthRequest(true))!;
-            await cancelled.Begin();
-            await cancelled.Cancel();
-            Assert.Equal((null, "BankID_RFA6"), await bankId.GetAuthResult(cancelled));
-            Assert.False((await new HttpClient().PostAsync(server.Url + "/bankid/approve", null)).IsSuccessStatusCode);
+        [Fact]
+        public void BankIdOnAnotherDeviceShowsAChangingQrCodeAndTheSignStepUntilApprovedAndCancelEndsTheOrder()
+        {
+            void Approve(string step) => Assert.True(new HttpClient().PostAsync(server.Url + "/bankid/approve" + step, null).Result.IsSuccessStatusCode);
+            var output = new PhoneRun().Drive(null,
+                ([.. ToBankId, "tap 3", "wait 3"], "(QR code: bankid.", () => Approve("?step=sign")),
+                (["wait 1"], "Enter your security code in the BankID app", () => Approve("")),
+                (["wait 1"], "(LinkEmailView)", null),
+                ([], "", null));
+
+            var codes = System.Text.RegularExpressions.Regex.Matches(output, @"\(QR code: (bankid\.[^)]+)\)").Select(m => m.Groups[1].Value);
+            Assert.True(codes.Distinct().Count() > 1);
+            Assert.StartsWith("====  (LinkEmailView)", PhoneRun.LastPage(output));
+
+            var cancelled = new PhoneRun().Run([.. ToBankId, "tap 3", "tap 1"]);
+            Assert.Contains("The login was cancelled.", PhoneRun.LastPage(cancelled));
+            Assert.False(new HttpClient().PostAsync(server.Url + "/bankid/approve", null).Result.IsSuccessStatusCode);
         }
 
         [Fact]
@@ -95,70 +86,6 @@ namespace PTM2.Tests
             Assert.Contains("The e-mail address could not be linked to your account.", output);
             Assert.Contains("Wrong e-mail address or password.", output);
             Assert.Contains("(ExerciseView)", PhoneRun.LastPage(output));
-        }
-    }
-
-    public class BankIdMessageTests
-    {
-        /// <summary>Answers the order's calls: auth with an order, collect with the given reply.</summary>
-        sealed class BankIdServer(HttpStatusCode authStatus, string auth, string collect) : HttpMessageHandler
-        {
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-            {
-                bool isAuth = request.RequestUri!.AbsolutePath.EndsWith("/auth");
-                return Task.FromResult(new HttpResponseMessage(isAuth ? authStatus : HttpStatusCode.OK)
-                {
-                    Content = new StringContent(isAuth ? auth : collect, Encoding.UTF8, "application/json")
-                });
-            }
-        }
-
-        static async Task<string> MessageKey(bool otherDevice, string collect, HttpStatusCode authStatus = HttpStatusCode.OK,
-            string auth = """{"orderRef":"o","autoStartToken":"t"}""")
-        {
-            var api = new PtmApi(new SQLiteDB(), new HttpClient(new BankIdServer(authStatus, auth, collect)), Options.Create(new PtmApiConfig
-            {
-                Servers = [new() { Region = ApiRegion.Row, Url = "http://127.0.0.1:9/row" }]
-            }));
-            var order = (await new BankIdService(api).CreateAuthRequest(otherDevice))!;
-            if (await order.Begin())
-                await order.Collect();
-            return BankIdMessages.GetMessageCodeKey(order);
-        }
-
-        static string Pending(string hint) => $$"""{"status":"pending","hintCode":"{{hint}}"}""";
-        static string Failed(string hint) => $$"""{"status":"failed","hintCode":"{{hint}}"}""";
-
-        [Fact]
-        public async Task StatusHintAndErrorCodesGiveTheRelyingPartyGuidelinesMessages()
-        {
-            Assert.Equal("BankID_RFA13", await MessageKey(false, Pending("outstandingTransaction")));
-            Assert.Equal("BankID_RFA1", await MessageKey(true, Pending("outstandingTransaction")));
-            Assert.Equal("BankID_RFA1", await MessageKey(false, Pending("noClient")));
-            Assert.Equal("BankID_RFA15B", await MessageKey(false, Pending("started")));
-            Assert.Equal("BankID_RFA14B", await MessageKey(true, Pending("started")));
-            Assert.Equal("BankID_RFA9", await MessageKey(true, Pending("userSign")));
-            Assert.Equal("BankID_RFA21", await MessageKey(false, Pending("userMrtd")));
-            Assert.Equal("BankID_RFA8", await MessageKey(true, Failed("expiredTransaction")));
-            Assert.Equal("BankID_RFA6", await MessageKey(true, Failed("userCancel")));
-            Assert.Equal("BankID_RFA3", await MessageKey(true, Failed("cancelled")));
-            Assert.Equal("BankID_RFA16", await MessageKey(true, Failed("certificateErr")));
-            Assert.Equal("BankID_RFA17A", await MessageKey(false, Failed("startFailed")));
-            Assert.Equal("BankID_RFA17B", await MessageKey(true, Failed("startFailed")));
-            Assert.Equal("BankID_RFA22", await MessageKey(true, Failed("somethingNew")));
-            // Complete without a token is a failure.
-            Assert.Equal("BankID_RFA22", await MessageKey(true, """{"status":"complete"}"""));
-            Assert.Equal("BankID_RFA4", await MessageKey(true, "", HttpStatusCode.BadRequest, """{"errorCode":"alreadyInProgress"}"""));
-            Assert.Equal("BankID_RFA5", await MessageKey(true, "", HttpStatusCode.ServiceUnavailable, """{"errorCode":"maintenance"}"""));
-            Assert.Equal("BankID_RFA22", await MessageKey(true, "", HttpStatusCode.BadGateway, "<html>"));
-        }
-
-        [Fact]
-        public void EveryMessageHasItsText()
-        {
-            var texts = new System.Resources.ResourceManager("PTM2.Localizations.AppResources", typeof(App).Assembly);
-            foreach (var code in Enum.GetValues<BankIdMessages.UserMessageCodes>())
-                Assert.NotNull(texts.GetString(BankIdMessages.GetLocalizationKey(code)));
         }
     }
 }

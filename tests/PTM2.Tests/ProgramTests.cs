@@ -152,11 +152,9 @@ namespace PTM2.Tests
             Assert.Contains(items.EnumerateArray(), e => e.GetProperty("properties").GetString()!.Contains("\"repeats\": 11"));
         }
 
-        [Fact]
-        public void WithNothingDueTodayTheListTellsTheNextExerciseDate()
+        /// <summary>A copy of the sample data, to change for a server stand-in of a test's own.</summary>
+        static string CopyOfData()
         {
-            // Changed data: Squats and Biceps curl are planned on tomorrow's weekday only (once any
-            // weekday has a value, days without one count as not planned).
             var data = Directory.CreateTempSubdirectory("ptm2-data-").FullName;
             var source = Path.Combine(Path.GetDirectoryName(PhoneRun.StubDll("PtmServer"))!, "data");
             foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
@@ -165,6 +163,37 @@ namespace PTM2.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 File.Copy(file, target);
             }
+            return data;
+        }
+
+        [Fact]
+        public void MarkingDoneAfterMovingToAnotherProgramsExerciseRecordsThatProgram()
+        {
+            // Changed data: Anna's shoulder program runs too, so today's list holds both programs.
+            var data = CopyOfData();
+            var users = Path.Combine(data, "users.json");
+            File.WriteAllText(users, File.ReadAllText(users).Replace("\"from\": -50, \"to\": -23", "\"from\": -7, \"to\": 35"));
+            using var server = PtmServer.With("Data", data);
+            var phone = new PhoneRun();
+
+            // Biceps curl (knee program): close the notes, mark done and save; the page moves on to
+            // Arm circles (shoulder program): mark done and save.
+            var output = phone.Run([.. ProgramTests.Login, "tap 3", "tap 8", "tap 4", "tap 12", "tap 4", "tap 8", "wait 1"]);
+
+            Assert.Contains("==== Arm circles (ExerciseDetailsView) ====", output);
+            const string shoulder = "a91f6e27-3c84-4d2b-8e5f-1b7c9d0e2f43";
+            var stored = phone.InHome(db => db.GetStoredExecutions());
+            Assert.Equal([ProgramTests.AnnaGuid, shoulder], stored.Where(e => e.Id?.StartsWith("ex-") != true).Select(e => e.ProgramId));
+            var items = System.Text.Json.JsonDocument.Parse(ProgramTests.ServerExecutions(server)).RootElement.GetProperty("items").EnumerateArray();
+            Assert.All(items.Where(e => e.GetProperty("exerciseId").GetString() == "B201"), e => Assert.Equal(shoulder, e.GetProperty("programId").GetString()));
+        }
+
+        [Fact]
+        public void WithNothingDueTodayTheListTellsTheNextExerciseDate()
+        {
+            // Changed data: Squats and Biceps curl are planned on tomorrow's weekday only (once any
+            // weekday has a value, days without one count as not planned).
+            var data = CopyOfData();
             var tomorrow = DateTime.Now.AddDays(1);
             int Column(DayOfWeek day) => day == DayOfWeek.Sunday ? 7 : (int)day;
             string Zeros(string id) => string.Concat(Enumerable.Range(1, 7).Select(c =>
@@ -176,14 +205,9 @@ namespace PTM2.Tests
             int second = xml.IndexOf("</DATAFIELDS>", xml.IndexOf("ID=\"A102\""));
             File.WriteAllText(xmlFile, xml[..second] + Zeros("A102") + xml[second..]);
 
-            Environment.SetEnvironmentVariable("PTMSERVER_Data", data);
             string output;
-            try
-            {
-                using var server = new PtmServer();
+            using (PtmServer.With("Data", data))
                 output = new PhoneRun().Run(ProgramTests.Login);
-            }
-            finally { Environment.SetEnvironmentVariable("PTMSERVER_Data", null); }
 
             var page = PhoneRun.LastPage(output);
             Assert.StartsWith("==== No exercises (ExerciseView) ====", page);

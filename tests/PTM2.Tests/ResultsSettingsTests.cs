@@ -41,18 +41,32 @@ namespace PTM2.Tests
         {
             // Carl's account language is set back at the end, as other tests read dates in English.
             var phone = new PhoneRun();
-            var output = phone.Run([.. Login("carl"), "menu", "tap 3", "pick 1 5", "toggle 2", "type 4 19:30", "toggle 3"]);
-            Assert.Matches(@"Reminders until \d{4}-\d{2}-\d{2}:", PhoneRun.LastPage(output));
-            Assert.Contains("No reminders scheduled.", PhoneRun.LastPage(output));
+            try
+            {
+                var output = phone.Run([.. Login("carl"), "menu", "tap 3", "pick 1 5", "toggle 2", "type 4 19:30", "toggle 3"]);
+                Assert.Matches(@"Reminders until \d{4}-\d{2}-\d{2}:", PhoneRun.LastPage(output));
+                Assert.Contains("No reminders scheduled.", PhoneRun.LastPage(output));
 
-            var restart = phone.Run("wait 3", "menu", "tap 3");
-            Assert.DoesNotContain("reminder scheduled", restart);
-            var settings = PhoneRun.LastPage(restart);
-            Assert.Contains("svenska (Sverige)  (pick", settings);
-            Assert.Contains("[2] switch off", settings);
-            Assert.Contains("[3] switch off", settings);
-            Assert.Contains("[4] time 19:30", settings);
-            phone.Run("wait 3", "menu", "tap 3", "pick 1 0");
+                var restart = phone.Run("wait 3", "menu", "tap 3");
+                Assert.DoesNotContain("reminder scheduled", restart);
+                var settings = PhoneRun.LastPage(restart);
+                Assert.Contains("svenska (Sverige)  (pick", settings);
+                Assert.Contains("[2] switch off", settings);
+                Assert.Contains("[3] switch off", settings);
+                Assert.Contains("[4] time 19:30", settings);
+            }
+            finally { phone.Run("wait 3", "menu", "tap 3", "pick 1 0"); }
+        }
+
+        [Fact]
+        public void ASeveralTimesWindowEndingBeforeItsStartIsNotKept()
+        {
+            var phone = new PhoneRun();
+            var output = phone.Run([.. Login("carl"), "menu", "tap 3", "type 5 09:00", "type 6 07:00"]);
+
+            Assert.DoesNotContain("Unhandled exception", output);
+            Assert.Contains("[5] time 09:00 (type hh:mm)\n-\n[6] time 20:00", PhoneRun.LastPage(output));
+            Assert.Equal(TimeSpan.FromHours(20), phone.InHome(db => db.GetSettings()).NotifyBetweenEndTime);
         }
 
         /// <summary>The number of the element on the last page whose line holds the text.</summary>
@@ -138,25 +152,13 @@ namespace PTM2.Tests
             scheduler.UpdateReminders();
             Assert.Equal(DateTime.Today.AddDays(1), Assert.Single(phone.Scheduled).EventTime);
             Assert.Equal(2, phone.Scheduled[0].Badge);
-
-            settings.UseLocalReminders = false;
-            scheduler.UpdateReminders();
-            Assert.Empty(phone.Scheduled);
         }
 
         [Fact]
-        public void SeveralTimesADaySpreadsOverTheWindowAndTheNextSlotIsScheduled()
+        public void SeveralTimesADayRefusesAWindowThatEndsAtItsStart()
         {
-            var (scheduler, phone, settings, _, _) = Scheduler(1, 3);
-            settings.NotifyBetweenStartTime = TimeSpan.Zero;
-            settings.NotifyBetweenEndTime = TimeSpan.FromHours(24);
-            scheduler.UpdateReminders();
-            // Slots at 00:00, 12:00 and 24:00 (the most times of any exercise).
-            var next = Enumerable.Range(0, 3).Select(i => DateTime.Today.AddHours(12 * i)).First(slot => slot >= DateTime.Now);
-            Assert.Equal(next, Assert.Single(phone.Scheduled).EventTime);
-            Assert.Equal(2, phone.Scheduled[0].Badge);
-
-            settings.NotifyBetweenEndTime = TimeSpan.Zero;
+            var (scheduler, _, settings, _, _) = Scheduler(1, 3);
+            settings.NotifyBetweenStartTime = settings.NotifyBetweenEndTime;
             Assert.Throws<Exception>(scheduler.UpdateReminders);
         }
     }

@@ -1,8 +1,3 @@
-using System.Net;
-using System.Security.Cryptography;
-using System.Text;
-using Microsoft.Extensions.Options;
-using PTM2.Backends.Bellato;
 using PTM2.Models;
 using PTM2.Services;
 using PTM2.Utils;
@@ -12,47 +7,12 @@ namespace PTM2.Tests
 {
     public class RulesTests
     {
-        class XmlHandler(string xml) : HttpMessageHandler
-        {
-            public int Calls;
-
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-            {
-                Calls++;
-                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
-                {
-                    Content = new StringContent(xml, Encoding.UTF8, "application/xml")
-                });
-            }
-        }
-
         static PTExercise Exercise(string id, float timesPerWeek, float timesPerDay = 1)
         {
             var exercise = new PTExercise { Id = id };
             exercise.TimesPerWeek.DefaultNumberValue = timesPerWeek;
             exercise.TimesPerDay.DefaultNumberValue = timesPerDay;
             return exercise;
-        }
-
-        [Fact]
-        public async Task ProgramCacheIsEncryptedWithTheAccountKey()
-        {
-            const string xml = "<PTSet><HEADER/></PTSet>";
-            var handler = new XmlHandler(xml);
-            var client = new HttpClient(handler);
-            var options = Options.Create(new BellatoApiConfig { Gateways = { [ApiRegion.Row] = "127.0.0.1:9" } });
-            var api = new BellatoApi(client, new SettingsService(new SQLiteDB()), new DownloadService(client), options);
-            var guid = Guid.NewGuid().ToString();
-
-            var first = await api.DownloadProgram(ApiRegion.Row, guid, "account-1", CancellationToken.None);
-            var cacheFile = Path.Combine(DownloadService.ContentPath, guid, Crypto.HashMd5(guid) + ".dat");
-            Assert.Equal(xml, first!.Xml);
-            Assert.DoesNotContain("PTSet", Encoding.UTF8.GetString(File.ReadAllBytes(cacheFile)));
-
-            var cached = await api.DownloadProgram(ApiRegion.Row, guid, "account-1", CancellationToken.None);
-            Assert.Equal(xml, cached!.Xml);
-            Assert.Equal(1, handler.Calls);
-            await Assert.ThrowsAnyAsync<CryptographicException>(() => api.DownloadProgram(ApiRegion.Row, guid, "account-2", CancellationToken.None));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 using PTM2.Services;
 using Xunit;
 
@@ -84,6 +85,56 @@ namespace PTM2.Tests
         }
 
         /// <summary>
+        /// Runs the phone as Run does, against the server at url (the fixture's unless given), in
+        /// stages: a stage's commands are sent, the page is shown again until it holds the stage's
+        /// text, then the stage's action runs (the phone waits for its next command meanwhile).
+        /// The last stage's commands end the input.
+        /// </summary>
+        public string Drive(string? url, params (string[] Commands, string Shows, Action? Then)[] stages)
+        {
+            var start = StartInfo(url);
+            start.RedirectStandardError = false;
+            using var process = Process.Start(start)!;
+            var output = new StringBuilder();
+            int echoed = 0, sent = 0;
+            for (int stage = 0; stage < stages.Length; stage++)
+            {
+                var (commands, shows, then) = stages[stage];
+                process.StandardInput.Write(string.Join("\n", commands) + "\n");
+                process.StandardInput.Flush();
+                sent += commands.Length;
+                if (stage == stages.Length - 1)
+                    break;
+                // Each command is echoed as it is taken; the page shown after it ends with "====".
+                int shown = 0;
+                string page = "";
+                while (true)
+                {
+                    string? line = process.StandardOutput.ReadLine();
+                    Assert.NotNull(line);
+                    output.AppendLine(line);
+                    if (line.StartsWith("> "))
+                        echoed++;
+                    page = line.StartsWith("> ") ? "" : page + line + "\n";
+                    if (echoed < sent || line != "====")
+                        continue;
+                    if (page.Contains(shows))
+                        break;
+                    Assert.True(++shown < 100, "not shown: " + shows);
+                    process.StandardInput.Write("show\n");
+                    process.StandardInput.Flush();
+                    sent++;
+                }
+                then?.Invoke();
+            }
+            process.StandardInput.Close();
+            output.Append(process.StandardOutput.ReadToEnd());
+            if (!process.WaitForExit(180_000))
+                process.Kill(true);
+            return output.ToString();
+        }
+
+        /// <summary>
         /// The last page shown, from its header line on.
         /// </summary>
         public static string LastPage(string output) => output[(output.LastIndexOf("\n==== ") + 1)..];
@@ -99,6 +150,7 @@ namespace PTM2.Tests
         public string Url { get; }
         public string Gateway { get; }
         private readonly Process _server;
+        private readonly PtmServer? _previous = Current;
 
         static int FreePort()
         {
@@ -147,6 +199,16 @@ namespace PTM2.Tests
         }
 
         /// <summary>
+        /// A server stand-in of a test's own, with one of its settings (PTMSERVER_name) changed.
+        /// </summary>
+        public static PtmServer With(string name, string value)
+        {
+            Environment.SetEnvironmentVariable("PTMSERVER_" + name, value);
+            try { return new PtmServer(); }
+            finally { Environment.SetEnvironmentVariable("PTMSERVER_" + name, null); }
+        }
+
+        /// <summary>
         /// A password grant at the rest-of-world server: the access token, or null when refused.
         /// </summary>
         public string? Token(string email, string password)
@@ -168,7 +230,7 @@ namespace PTM2.Tests
         {
             _server.Kill(true);
             _server.WaitForExit();
-            Current = null;
+            Current = _previous;
         }
     }
 }

@@ -1,26 +1,42 @@
-using PTM2.Models;
-using PTM2.Services;
 using Xunit;
 
 namespace PTM2.Tests
 {
-    public class StartTests
+    public class StartTests(PtmServer server) : IClassFixture<PtmServer>
     {
         [Fact]
-        public void StartOpensLandingWithoutASessionAndLogsInWithOne()
+        public void AnAccountStoredWithoutASessionStartsOnLandingWithItsProgramsLoaded()
         {
+            // BankID without remembering the login, then Anna's e-mail account linked: her programs
+            // are downloaded and the account is stored, the session is not.
             var phone = new PhoneRun();
-            Assert.StartsWith("====  (LandingView)", PhoneRun.LastPage(phone.Run("show")));
+            phone.Run([.. BankIdTests.ToBankId, "toggle 1", "tap 2", "wait 5", "wait 2",
+                "tap 2", "type 1 anna@example.com", "type 2 Passw0rd!", "tap 4", "wait 1", "tap 1", "wait 3"]);
 
-            phone.InHome(db =>
-            {
-                db.SaveUserAccount(new Account { Email = "anna@example.com", Identifier = "anna@example.com", EmailVerified = true });
-                db.SaveSessionToken(new TokenResponse { AccessToken = "stored", RefreshToken = "stored", ExpiresIn = 3600 });
-                return 0;
-            });
+            // The next start opens LandingView, which goes on to BankID; the programs load with the
+            // stored account's key, and their exercises are reminded of.
+            var output = phone.Run("wait 1");
+            Assert.DoesNotContain("Unhandled exception", output);
+            Assert.Matches(@"reminder scheduled for .*, [1-9]\d* pending", output);
+            Assert.StartsWith("==== BankID (BankIdView)", PhoneRun.LastPage(output));
+        }
 
-            // LoginView logs in with the stored session at once; with no server that still counts.
-            Assert.Contains("(ExerciseView) ====", phone.Run("quit"));
+        [Fact]
+        public void LandingAsksForTheTermsAppliesTheLanguageAndCountryAndSwedenContinuesToBankId()
+        {
+            // Continue, then Finnish and Sweden from the lists, the terms accepted, continue; back,
+            // the first country of the list (Afghanistan), continue.
+            var phone = new PhoneRun();
+            var output = phone.Run(["tap 5", "alert yes", "tap 1", "tap 3", "tap 2", "tap 117", .. PhoneRun.ToLogin,
+                "back", "tap 2", "tap 1", "tap 5"]);
+
+            Assert.Contains("You must accept the terms of use to continue.", output[..output.IndexOf("> alert yes")]);
+            Assert.Contains("[1] > suomi (Suomi)\nSelect country\n[2] > Sweden", output);
+            Assert.Contains("(BankIdView) ====", output[..output.IndexOf("> back")]);
+            Assert.StartsWith("==== Log in (LoginView)", PhoneRun.LastPage(output));
+            var settings = phone.InHome(db => db.GetSettings());
+            Assert.Equal("fi-FI", settings.Language);
+            Assert.Equal("AF", settings.Country);
         }
     }
 }
