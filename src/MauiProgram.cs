@@ -90,6 +90,12 @@ namespace PTM2
             builder.Services.AddTransient<ChooseRegionView>();
             builder.Services.AddTransient<ConfirmAccountView>();
 
+#if ANDROID
+            // An HTML5 video's full-screen request in a CustomWebView opens AndroidVideoWebView.
+            Microsoft.Maui.Handlers.WebViewHandler.Mapper.ModifyMapping(nameof(Android.Webkit.WebChromeClient),
+                (handler, view, _) => handler.PlatformView.SetWebChromeClient(new Platforms.Droid.CustomChromeClient(handler, view)));
+#endif
+
             platform?.Invoke(builder);
 
             var app = builder.Build();
