@@ -158,12 +158,12 @@ namespace PTM2.Models
         }
 
         /// <summary>
-        /// Uses the current culture's identifier, so a culture with no specific region can make the
-        /// constructor throw.
+        /// The current culture's region; a culture with no specific region (neutral or invariant)
+        /// gives one that is not in Countries.
         /// </summary>
         public static RegionInfo DefaultCountry
         {
-            get { return new RegionInfo(CultureInfo.CurrentCulture.LCID); }
+            get { return RegionInfo.CurrentRegion; }
         }
 
         /// <summary>

@@ -111,13 +111,13 @@ namespace PTM2.Services
             // fallback returns null.
             if (DeviceInfo.Platform == DevicePlatform.Android)
             {
-                LocRM = new("PTM2.Droid.Localizations.AppResources",
-                            typeof(Microsoft.Maui.Media.Locale).GetTypeInfo().Assembly);
+                LocRM = new("PTM2.Localizations.AppResources",
+                            typeof(AppResources).GetTypeInfo().Assembly);
             }
             else if (DeviceInfo.Platform == DevicePlatform.iOS)
             {
-                LocRM = new("PTM2.UWP.Localizations.AppResources",
-                            typeof(Microsoft.Maui.Media.Locale).GetTypeInfo().Assembly);
+                LocRM = new("PTM2.Localizations.AppResources",
+                            typeof(AppResources).GetTypeInfo().Assembly);
             }
 
             return LocRM?.GetString(key, ci);

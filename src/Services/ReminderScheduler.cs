@@ -92,10 +92,10 @@ namespace PTM2.Services
             foreach (var program in _ptManager.User.Programs)
             {
                 // The end here is start plus the full duration, which is one day later than the
-                // inclusive PlannedEndDate set in PTManager.
+                // inclusive PlannedEndDate set in PTManager, so a day starting at it is past the end.
                 var programEndTime = (program.StartDate + TimeSpan.FromDays(program.DurationInDays));
 
-                if (program.ManualTermination || programEndTime < startTime)
+                if (program.ManualTermination || programEndTime <= startTime)
                     continue;
 
                 var stats = _statisticsService.GetStatistics(program, startTime, endTime);
@@ -132,9 +132,9 @@ namespace PTM2.Services
                     var date = DateTime.Today.AddDays(dayofWeek);
                     var weekday = date.DayOfWeek;
 
-                    // Days are visited in date order, so once one is past the program's end, the
-                    // rest are too.
-                    if (programEndTime < date)
+                    // Days are visited in date order, so once one is past the program's end (the
+                    // midnight after its last day), the rest are too.
+                    if (programEndTime <= date)
                         break;
 
                     foreach (var exercise in program.Exercises)

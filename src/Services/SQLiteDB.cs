@@ -75,15 +75,14 @@ namespace PTM2.Services
 
         public void SynchronizeExecutionListWithDb(ExecutionList list)
         {
-            var localExecutions = GetStoredExecutions();
-            // Existing rows are found with ExecutionComparer and only new server executions are
-            // inserted. This set is read before the lock is taken, so another writer can insert in
-            // between.
-            var missingExecutions = list.Items.Except(localExecutions, new ExecutionItem.ExecutionComparer()).ToList();
-
-            if (missingExecutions.Count > 0)
+            lock (_lock)
             {
-                lock (_lock)
+                var localExecutions = GetStoredExecutions();
+                // Existing rows are found with ExecutionComparer and only new server executions are
+                // inserted. The set is read under the lock, so no other writer inserts in between.
+                var missingExecutions = list.Items.Except(localExecutions, new ExecutionItem.ExecutionComparer()).ToList();
+
+                if (missingExecutions.Count > 0)
                 {
                     _db.InsertAll(missingExecutions);
                 }
@@ -241,18 +240,21 @@ namespace PTM2.Services
 
         public void ResetDatabase()
         {
-            // This runs without the lock, so a concurrent query can hit the closed connection.
-            _db.Close();
+            // Under the lock, so no query runs on the connection while it is closed and replaced.
+            lock (_lock)
+            {
+                _db.Close();
 
-            if (File.Exists(DbPath))
-                File.Delete(DbPath);
+                if (File.Exists(DbPath))
+                    File.Delete(DbPath);
 
-            _db = new SQLiteConnection(DbPath);
-            _db.CreateTable<ExecutionItem>();
-            _db.CreateTable<TokenResponse>();
-            _db.CreateTable<Account>();
-            _db.CreateTable<Settings>();
-            _db.CreateTable<ProgramMetaData>();
+                _db = new SQLiteConnection(DbPath);
+                _db.CreateTable<ExecutionItem>();
+                _db.CreateTable<TokenResponse>();
+                _db.CreateTable<Account>();
+                _db.CreateTable<Settings>();
+                _db.CreateTable<ProgramMetaData>();
+            }
         }
 
         private static object _lock = new object();

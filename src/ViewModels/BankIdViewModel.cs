@@ -108,11 +108,12 @@ namespace PTM2.ViewModels
             if (_request?.Status == OrderStatus.Pending)
                 await _request.Cancel();
 
-            // Blocks until the poll loop exits, so the cancelled message below is not overwritten
+            // Waits until the poll loop exits, so the cancelled message below is not overwritten
             // by a late status from PollResult. Because the loop waits POLL_INTERVAL between
-            // checks, this can block for up to about 2.5 seconds plus one Collect call.
+            // checks, this can take up to about 2.5 seconds plus one Collect call; the UI thread
+            // is not held meanwhile, and a failed poll is not rethrown here.
             if (_pollTask != null && !_pollTask.IsCompleted)
-                _pollTask.Wait();
+                await Task.WhenAny(_pollTask);
 
             MainThread.BeginInvokeOnMainThread(() => {
                 var textKey = BankIdMessages.GetLocalizationKey(BankIdMessages.UserMessageCodes.RFA6_UserCancelled);

@@ -725,19 +725,20 @@ namespace PTM2.ViewModels
         private async void DownloadVideo()
         {
             // A new token per download; paging away cancels it so the finished download does not
-            // change the content of another exercise.
-            videoDownloadTokenSource = new CancellationTokenSource();
+            // change the content of another exercise. This download keeps its own source, as a
+            // later download replaces the field.
+            var tokenSource = videoDownloadTokenSource = new CancellationTokenSource();
 
             ExerciseVideoLoading = true;
             OnPropertyChanged("ExerciseDownloadButtonVisible");
             OnPropertyChanged("ShowLinkButtonVisible");
 
-            await _downloads.DownloadVideoForExercise(ActiveExercise, videoDownloadTokenSource.Token);
+            await _downloads.DownloadVideoForExercise(ActiveExercise, tokenSource.Token);
 
             // The loading flag is reset even when cancelled, so the buttons depend on it again.
             ExerciseVideoLoading = false;
 
-            if (videoDownloadTokenSource.IsCancellationRequested == false)
+            if (tokenSource.IsCancellationRequested == false)
             {
                 // have to check if the video have been downloaded
                 if (ActiveExercise.Videos?.Count > 0)
@@ -755,7 +756,8 @@ namespace PTM2.ViewModels
                 OnPropertyChanged("ShowLinkButtonVisible");
             }
 
-            videoDownloadTokenSource = null;
+            if (videoDownloadTokenSource == tokenSource)
+                videoDownloadTokenSource = null;
         }
 
         /// <summary>

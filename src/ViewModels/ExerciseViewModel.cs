@@ -93,6 +93,9 @@ namespace PTM2.ViewModels
                 OnPropertyChanged("NoExercises");
             });
 
+            // This sync keeps the token of its start; an account reset replaces the source.
+            var cancellationToken = cancellationTokenSource.Token;
+
             //This does a server call
             refreshTask = Task.Run(async () =>
             {
@@ -106,11 +109,11 @@ namespace PTM2.ViewModels
                 // If programs were downloaded, parse and save them to the local database
                 if (programs != null)
                 {
-                    await _pt.ParseProgramsFromMetaDataAsync(programs, cancellationTokenSource.Token);
+                    await _pt.ParseProgramsFromMetaDataAsync(programs, cancellationToken);
 
                     // An account reset during parsing stops the parsed programs from being written
                     // over the stored offline copy.
-                    if (cancellationTokenSource.IsCancellationRequested)
+                    if (cancellationToken.IsCancellationRequested)
                         return;
 
                     _db.SaveOfflinePrograms(_pt.User.Programs);
@@ -121,9 +124,9 @@ namespace PTM2.ViewModels
                     // parsed but not saved again.
                     var offlineData = _db.GetOfflinePrograms();
                     
-                    await _pt.ParseProgramsFromMetaDataAsync(offlineData, cancellationTokenSource.Token);
+                    await _pt.ParseProgramsFromMetaDataAsync(offlineData, cancellationToken);
 
-                    if (cancellationTokenSource.IsCancellationRequested)
+                    if (cancellationToken.IsCancellationRequested)
                         return;
                 }
             });
@@ -469,9 +472,10 @@ namespace PTM2.ViewModels
 
         public void Receive(AccountResetMessage message)
         {
-            // Cancellation only stops the parse/save path in OnRefresh; the token source is never
-            // recreated, so later refreshes also skip saving.
+            // Cancellation only stops the parse/save path of the sync under way; later refreshes
+            // take the new source.
             cancellationTokenSource.Cancel();
+            cancellationTokenSource = new CancellationTokenSource();
         }
 
         private readonly UIServices _services;
@@ -479,7 +483,7 @@ namespace PTM2.ViewModels
         private readonly PTManager _ptManager;
         private readonly SQLiteDB _db;
         private readonly PTManager _pt;
-        private readonly CancellationTokenSource cancellationTokenSource;
+        private CancellationTokenSource cancellationTokenSource;
         private bool isRefreshing;
         private Task? refreshTask;
         private readonly List<PTExercise> currentExercises = new();

@@ -132,7 +132,7 @@ namespace PTM2.ViewModels
                 _services.Settings.Save();
 
                 // Some region/countries might use different ApiRegions
-                if (country == "US") _account.Current.AccountRegion = ApiRegion.Usa;
+                _account.Current.AccountRegion = country == "US" ? ApiRegion.Usa : ApiRegion.Row;
 
                 OnPropertyChanged("CurrentRegion");
             }

@@ -179,6 +179,7 @@ namespace PTM2.ViewModels
 
         private string email = "";
         private string password = "";
+        private Timer? failureTimer;
 
         private void OnContinue()
         {
@@ -218,8 +219,9 @@ namespace PTM2.ViewModels
             else
             {
                 // Outside the two form modes no request is sent; the spinner shows and a one-shot
-                // Timer switches to Failure after 3000 ms (period -1 means it fires once).
-                _ = new Timer(x => OnFailure(), null, 3000, -1);
+                // Timer switches to Failure after 3000 ms (period -1 means it fires once). The field
+                // keeps the timer from being collected before it fires.
+                failureTimer = new Timer(x => OnFailure(), null, 3000, -1);
                 SetVisibleUI(Mode.Pending); 
                 return;
             }

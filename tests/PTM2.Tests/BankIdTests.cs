@@ -59,7 +59,8 @@ namespace PTM2.Tests
             Assert.True(codes.Distinct().Count() > 1);
             Assert.StartsWith("====  (LinkEmailView)", PhoneRun.LastPage(output));
 
-            var cancelled = new PhoneRun().Run([.. ToBankId, "tap 3", "tap 1"]);
+            // The cancelled text comes once the polling has stopped.
+            var cancelled = new PhoneRun().Run([.. ToBankId, "tap 3", "tap 1", "wait 3"]);
             Assert.Contains("The login was cancelled.", PhoneRun.LastPage(cancelled));
             Assert.False(new HttpClient().PostAsync(server.Url + "/bankid/approve", null).Result.IsSuccessStatusCode);
         }

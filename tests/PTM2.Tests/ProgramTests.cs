@@ -237,8 +237,10 @@ namespace PTM2.Tests
         {
             var file = Path.Combine(Path.GetDirectoryName(PhoneRun.StubDll("PtmServer"))!, "data", "programs", ProgramTests.AnnaGuid + ".xml");
             var xml = File.ReadAllText(file).Replace("{{GATEWAY}}", "https://127.0.0.1:9/PT_IntegrationService/api/PTSet");
+            // The start-day setting stands on an indented line of its own.
             if (startDayColumns)
-                xml = xml.Replace("\"TON.Diary.DiaryLblType\" value=\"0\"", "\"TON.Diary.DiaryLblType\" value=\"1\"");
+                xml = xml.Replace("<appSettings><add key=\"TON.Diary.DiaryLblType\" value=\"0\" />",
+                    "<appSettings>\n    <add key=\"TON.Diary.DiaryLblType\" value=\"1\" />\n  ");
             return new PTProgramData { Guid = ProgramTests.AnnaGuid, Host = "https://127.0.0.1:9/PT_IntegrationService/api/PTSet", Xml = xml };
         }
 

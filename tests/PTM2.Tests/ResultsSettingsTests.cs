@@ -27,6 +27,7 @@ namespace PTM2.Tests
             var weekend = DateTime.Today.AddDays(-1).DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday;
             Assert.Contains($"(bar Weight 5 / target {(weekend ? 6.5 : 5)}, {Day(1)})", PhoneRun.LastPage(output));
             Assert.Contains("5kg", PhoneRun.LastPage(output));
+            Assert.Matches(@"\nTime\nRepeats\nSets\nWeight\n\d{1,2}:\d{2}\s[AP]M\n12\n", PhoneRun.LastPage(output));
 
             // Carl has the same program and no executions.
             var carl = new PhoneRun();
@@ -34,6 +35,15 @@ namespace PTM2.Tests
             var noData = carl.Run([.. Reach(carl, ["wait 3"], "Squats", "<Results>"), "wait 1"]);
             Assert.DoesNotContain("(bar ", noData);
             Assert.Contains("No results yet.", PhoneRun.LastPage(noData));
+
+            // On a Finnish phone a weight with decimals, stored with the invariant culture, is shown.
+            var finnish = new PhoneRun { Lang = "fi_FI.UTF-8" };
+            finnish.Run(Login("anna"));
+            finnish.InHome(db => db.SaveOrUpdateExecution(new ExecutionItem
+            {
+                Id = "kept", ExerciseId = "A102", ExecutedAt = TimeUtils.UnixTimeNow() - 86400, Properties = "{\"weight\":\"2.5kg\"}"
+            }));
+            Assert.Contains("2.5kg", PhoneRun.LastPage(finnish.Run([.. Reach(finnish, ["wait 3"], "Biceps curl", "<Results>"), "wait 1"])));
         }
 
         [Fact]
@@ -116,7 +126,7 @@ namespace PTM2.Tests
 
         /// <summary>A scheduler over one running program whose exercises are planned every day, the
         /// given times a day; the PTManager holds only the user.</summary>
-        static (ReminderScheduler, Notifications, Settings, SQLiteDB, PTExercise[]) Scheduler(params float[] timesPerDay)
+        static (ReminderScheduler, Notifications, Settings, SQLiteDB, PTExercise[], PTProgram) Scheduler(params float[] timesPerDay)
         {
             var exercises = timesPerDay.Select(times =>
             {
@@ -126,20 +136,18 @@ namespace PTM2.Tests
                 return exercise;
             }).ToArray();
             var manager = (PTManager)RuntimeHelpers.GetUninitializedObject(typeof(PTManager));
-            typeof(PTManager).GetProperty(nameof(PTManager.User))!.SetValue(manager, new PTUser
-            {
-                Programs = [new PTProgram { StartDate = DateTime.Today.AddDays(-1), DurationInDays = 30, Exercises = [.. exercises] }]
-            });
+            var program = new PTProgram { StartDate = DateTime.Today.AddDays(-1), DurationInDays = 30, Exercises = [.. exercises] };
+            typeof(PTManager).GetProperty(nameof(PTManager.User))!.SetValue(manager, new PTUser { Programs = [program] });
             var db = new SQLiteDB();
             var settings = new SettingsService(db);
             var notifications = new Notifications();
-            return (new ReminderScheduler(manager, notifications, settings, new StatisticsService(db)), notifications, settings.Current, db, exercises);
+            return (new ReminderScheduler(manager, notifications, settings, new StatisticsService(db)), notifications, settings.Current, db, exercises, program);
         }
 
         [Fact]
         public void OnceADayRemindsAtItsTimeWithTheExercisesNotYetDone()
         {
-            var (scheduler, phone, settings, db, exercises) = Scheduler(1, 1);
+            var (scheduler, phone, settings, db, exercises, program) = Scheduler(1, 1);
             settings.NotifyOnceTime = new TimeSpan(23, 59, 59);
             db.SaveOrUpdateExecution(new ExecutionItem { ExerciseId = exercises[0].Id, ExecutedAt = TimeUtils.DateTimeToUnixTimestamp(DateTime.UtcNow) });
             scheduler.UpdateReminders();
@@ -152,12 +160,17 @@ namespace PTM2.Tests
             scheduler.UpdateReminders();
             Assert.Equal(DateTime.Today.AddDays(1), Assert.Single(phone.Scheduled).EventTime);
             Assert.Equal(2, phone.Scheduled[0].Badge);
+
+            // The program's last day is today: nothing is reminded of tomorrow.
+            program.DurationInDays = 2;
+            scheduler.UpdateReminders();
+            Assert.Empty(phone.Scheduled);
         }
 
         [Fact]
         public void SeveralTimesADayRefusesAWindowThatEndsAtItsStart()
         {
-            var (scheduler, _, settings, _, _) = Scheduler(1, 3);
+            var (scheduler, _, settings, _, _, _) = Scheduler(1, 3);
             settings.NotifyBetweenStartTime = settings.NotifyBetweenEndTime;
             Assert.Throws<Exception>(scheduler.UpdateReminders);
         }

@@ -35,6 +35,11 @@ namespace PTM2.Tests
         public string Home { get; } = Directory.CreateTempSubdirectory("ptm2-phone-").FullName;
 
         /// <summary>
+        /// The phone's language and region (LANG).
+        /// </summary>
+        public string Lang { get; init; } = "en_US.UTF-8";
+
+        /// <summary>
         /// Reads (or writes) the app's database in the phone's data folder.
         /// </summary>
         public T InHome<T>(Func<SQLiteDB, T> read)
@@ -57,7 +62,7 @@ namespace PTM2.Tests
                 RedirectStandardError = true
             };
             start.Environment["PTM2_HOME"] = Home;
-            start.Environment["LANG"] = "en_US.UTF-8";
+            start.Environment["LANG"] = Lang;
             if (PtmServer.Current is { } server)
             {
                 url ??= server.Url;

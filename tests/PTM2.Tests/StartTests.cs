@@ -25,18 +25,26 @@ namespace PTM2.Tests
         public void LandingAsksForTheTermsAppliesTheLanguageAndCountryAndSwedenContinuesToBankId()
         {
             // Continue, then Finnish and Sweden from the lists, the terms accepted, continue; back,
-            // the first country of the list (Afghanistan), continue.
+            // the first country of the list (Afghanistan), continue; create an account.
             var phone = new PhoneRun();
             var output = phone.Run(["tap 5", "alert yes", "tap 1", "tap 3", "tap 2", "tap 117", .. PhoneRun.ToLogin,
-                "back", "tap 2", "tap 1", "tap 5"]);
+                "back", "tap 2", "tap 1", "tap 5", "tap 5", "type 1 landing@example.com", "type 2 secret1", "tap 3"]);
 
             Assert.Contains("You must accept the terms of use to continue.", output[..output.IndexOf("> alert yes")]);
             Assert.Contains("[1] > suomi (Suomi)\nSelect country\n[2] > Sweden", output);
             Assert.Contains("(BankIdView) ====", output[..output.IndexOf("> back")]);
-            Assert.StartsWith("==== Log in (LoginView)", PhoneRun.LastPage(output));
+            Assert.Contains("==== Log in (LoginView)", output[output.IndexOf("> back")..]);
             var settings = phone.InHome(db => db.GetSettings());
             Assert.Equal("fi-FI", settings.Language);
             Assert.Equal("AF", settings.Country);
+            // The phone's United States was left for other countries, so the new account's region
+            // is the rest of the world.
+            Assert.Contains("Your data will be stored in the EU.", PhoneRun.LastPage(output));
+
+            // A phone culture with no region identifier of its own (English in Sweden) starts with
+            // Sweden chosen.
+            var swedish = new PhoneRun { Lang = "en_SE.UTF-8" }.Run("show");
+            Assert.Contains("Select country\n[2] > Sweden", PhoneRun.LastPage(swedish));
         }
     }
 }

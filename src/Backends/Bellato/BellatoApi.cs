@@ -134,7 +134,8 @@ public class BellatoApi
     /// </summary>
     private async static Task<bool> HasWeekDaysCorrection(string programXml)
     {
-        XmlReaderSettings settings = new() { Async = true };
+        // Whitespace between the entries (indentation, line breaks) is skipped.
+        XmlReaderSettings settings = new() { Async = true, IgnoreWhitespace = true };
 
         using XmlReader reader = XmlReader.Create(new StringReader(programXml), settings);
 
@@ -311,6 +312,9 @@ public class BellatoApi
                                         InsideSetEntity = false;
                                     }
                                 }
+                                // A notes entity without TEXT ends at its closing tag.
+                                else if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "ENTITY")
+                                    InsideSetEntity = false;
                             }
                             // The remaining nodes of the notes entity are read by the outer loop,
                             // which ignores those it does not match.

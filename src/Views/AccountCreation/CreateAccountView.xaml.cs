@@ -68,10 +68,10 @@ public partial class CreateAccountView : ContentPage
     {
         if (BindingContext is CreateAccountViewModel viewModel)
         {
-            // Entry.Text may be null here, which would throw. The Email binding is TwoWay, so
+            // Entry.Text may be null here, which counts as empty. The Email binding is TwoWay, so
             // assigning the lower-cased value pushes it back into the entry and raises TextChanged
             // once more.
-            viewModel.Email = EmailEntry.Text.ToLower();
+            viewModel.Email = EmailEntry.Text?.ToLower() ?? "";
         }
     }
 }

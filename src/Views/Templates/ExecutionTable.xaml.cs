@@ -1,3 +1,4 @@
+using System.Globalization;
 using PTM2.Utils;
 using PTM2.Models;
 using PTM2.Services;
@@ -70,7 +71,7 @@ public partial class ExecutionTable : ContentView
     };
     
     private readonly LocaleService locale;
-    static readonly List<string> allowedProperties = ["repeats", "duration", "series", "weight"];
+    static readonly List<string> allowedProperties = ["Time", "repeats", "duration", "series", "weight"];
     public ExecutionTable()
     {
         InitializeComponent();
@@ -176,38 +177,45 @@ public partial class ExecutionTable : ContentView
             
             foreach (var propertyName in processedProperties)
             {
+                var rows = paramStacks[propertyName].Children.Count;
                 switch (propertyName) {
                     case "repeats":
                         var iprop = exec.GetProperty<int>(propertyName);
-                        if (iprop == 0) continue;
+                        if (iprop == 0) break;
                         AddValueLabel(propertyName, iprop);
                         break;
                     case "series":
                         var iprop2 = exec.GetProperty<int>(propertyName);
-                        if (iprop2 == 0) continue;
+                        if (iprop2 == 0) break;
                         AddValueLabel(propertyName, iprop2);
                         break;
                     case "duration":
                         var fprop = exec.GetProperty<float>(propertyName);
-                        if (fprop == 0) continue;
+                        if (fprop == 0) break;
                         AddValueLabel(propertyName, fprop);
                         break;
                     case "weight":
                         var wprop = exec.GetProperty<string>(propertyName);
-                        if (wprop == null) continue;
+                        if (wprop == null) break;
                         // The weight is shown as the original text with its unit, e.g. "12.5kg".
-                        // It is added only when the text without the unit parses as a float; text
-                        // with neither "kg" nor "lb" adds nothing.
+                        // It is added only when the text without the unit parses as a float, read
+                        // with the invariant culture it was written with; other text gets the empty
+                        // label below.
                         if (wprop.Contains("kg")) {
-                            if (float.TryParse(wprop.Replace("kg", ""), out float vvprop))
+                            if (float.TryParse(wprop.Replace("kg", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out float vvprop))
                                 AddValueLabel(propertyName, wprop);
                         }
                         else if (wprop.Contains("lb")) {
-                            if (float.TryParse(wprop.Replace("lb", ""), out float valprop))
+                            if (float.TryParse(wprop.Replace("lb", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out float valprop))
                                 AddValueLabel(propertyName, wprop);
                         }
                         break;
                 }
+
+                // A value left out above gets an empty label, so the values below it stay beside
+                // their own date.
+                if (paramStacks[propertyName].Children.Count == rows)
+                    AddValueLabel(propertyName, "");
             }
         }
     }
