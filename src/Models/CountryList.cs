@@ -228,9 +228,9 @@ namespace PTM2.Models
         /// <summary>
         /// Returns null when the input matches no country.
         /// </summary>
-        public static string GetRegionName(string nativeName)
+        public static string GetRegionName(string nameOrId)
         {
-            RegionInfo region = GetRegionInfo(nativeName);
+            RegionInfo region = GetRegionInfo(nameOrId);
             return region?.Name;
         }
 

@@ -22,15 +22,15 @@ namespace PTM2.Models
         private Dictionary<DayOfWeek, float> weekDayNumberValues;
         private Dictionary<DayOfWeek, string> weekDayStringValues;
 
-        public float this[DayOfWeek id]
+        public float this[DayOfWeek weekDay]
         {
             get
             {
-                return GetNumberValueForWeekDay(id);
+                return GetNumberValueForWeekDay(weekDay);
             }
             set
             {
-                SetNumberValueForWeekDay(value, id);
+                SetNumberValueForWeekDay(value, weekDay);
             }
         }
 

@@ -96,7 +96,7 @@ namespace PTM2.Models
         {
             if (TimesPerWeek.DefaultNumberValue < 7)
             {
-                var exerciseParams = RepeatsPerDay[dayOfWeek] > 0 ||
+                var hasParameterForDay = RepeatsPerDay[dayOfWeek] > 0 ||
                     WeightsPerDay[dayOfWeek] > 0 ||
                     TimeLimitsPerDay[dayOfWeek] > 0 ||
                     SeriesPerDay[dayOfWeek] > 0;
@@ -108,7 +108,7 @@ namespace PTM2.Models
                     return false;
                 }
 
-                if (exerciseParams)
+                if (hasParameterForDay)
                 {
                     return true;
                 }

@@ -248,7 +248,7 @@ public class BellatoApi
                                             reader.MoveToAttribute("DateTimeUNIX");
                                             // The parsed timestamp is not kept; this break only
                                             // leaves the switch.
-                                            if (!int.TryParse(reader.Value, out int timestamp))
+                                            if (!int.TryParse(reader.Value, out _))
                                                 break;
                                         }
                                         else
@@ -294,14 +294,14 @@ public class BellatoApi
                             Exercise.LinkGroupId = reader.Value;
                         if (reader.MoveToAttribute("LinkGroupIdx") && int.TryParse(reader.Value, out int index)) // found that too!
                             Exercise.LinkGroupIdx = index;
-                        var InsideSetEntity = true;
+                        var InsideEntity = true;
                         var InsideAltPictures = false;
                         var InsideDataFields = false;
                         // A notes entity adds only its first TEXT to the program and is never
                         // added as an exercise; continue skips the rest of the entity loop.
                         if (Exercise.FdNumber == "0.1090011") //notes
                         {
-                            while (InsideSetEntity && await reader.ReadAsync())
+                            while (InsideEntity && await reader.ReadAsync())
                             {
                                 if (reader.NodeType == XmlNodeType.Element)
                                 {
@@ -309,18 +309,18 @@ public class BellatoApi
                                     {
                                         await reader.ReadAsync();
                                         program.Notes.Add(await reader.GetValueAsync());
-                                        InsideSetEntity = false;
+                                        InsideEntity = false;
                                     }
                                 }
                                 // A notes entity without TEXT ends at its closing tag.
                                 else if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "ENTITY")
-                                    InsideSetEntity = false;
+                                    InsideEntity = false;
                             }
                             // The remaining nodes of the notes entity are read by the outer loop,
                             // which ignores those it does not match.
                             continue;
                         }
-                        while (InsideSetEntity && await reader.ReadAsync())
+                        while (InsideEntity && await reader.ReadAsync())
                         {
                             switch (reader.NodeType)
                             {
@@ -373,14 +373,14 @@ public class BellatoApi
                                             exerciseResource.IconLink = url;
                                             if (url.Contains("youtube.com", StringComparison.OrdinalIgnoreCase) || url.Contains("youtu.be", StringComparison.OrdinalIgnoreCase) || url.Contains("youtube-nocookie.com", StringComparison.OrdinalIgnoreCase))
                                             {
-                                                var regex = Regex.Match(url, "^.*((youtu.be\\/)|(v\\/)|(\\/u\\/\\w\\/)|(embed\\/)|(watch\\?))\\??v?=?([^#&?]*).*");
-                                                if (regex != null)
+                                                var match = Regex.Match(url, "^.*((youtu.be\\/)|(v\\/)|(\\/u\\/\\w\\/)|(embed\\/)|(watch\\?))\\??v?=?([^#&?]*).*");
+                                                if (match != null)
                                                 {
                                                     // Only an 11-character id is turned into a
                                                     // privacy-enhanced embed link; anything else keeps
                                                     // the original URL.
-                                                    if (regex.Groups[7]?.Length == 11)
-                                                        exerciseResource.IconLink = $"https://www.youtube-nocookie.com/embed/{regex.Groups[7].Value}?modestbranding=1&playsinline=1&iv_load_policy=3&rel=0";
+                                                    if (match.Groups[7]?.Length == 11)
+                                                        exerciseResource.IconLink = $"https://www.youtube-nocookie.com/embed/{match.Groups[7].Value}?modestbranding=1&playsinline=1&iv_load_policy=3&rel=0";
                                                 }
                                             }
                                         }
@@ -586,7 +586,7 @@ public class BellatoApi
                                         // An exercise is added only when its closing ENTITY tag is
                                         // reached, so a truncated document drops the last one.
                                         program.Exercises.Add(Exercise);
-                                        InsideSetEntity = false;
+                                        InsideEntity = false;
                                     }
                                     else if (reader.Name == "ALTERNATIVEPICTURES")
                                         InsideAltPictures = false;

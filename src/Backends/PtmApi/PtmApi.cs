@@ -409,8 +409,7 @@ namespace PTM2.Backends.PtmApi
             if (response.StatusCode == HttpStatusCode.OK)
             {
                 var content = await response.Content.ReadAsStringAsync();
-                var result = JsonConvert.DeserializeObject<UserData>(content);
-                return result;
+                return JsonConvert.DeserializeObject<UserData>(content);
             }
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
@@ -548,8 +547,7 @@ namespace PTM2.Backends.PtmApi
         {
             var url = ServerUrl + "/api/v2/token";
             var request = new HttpRequestMessage(HttpMethod.Delete, url);
-            var response = await GetApiResponse(request);
-            return response;
+            return await GetApiResponse(request);
         }
 
         /// <summary>

@@ -28,16 +28,16 @@ namespace PTM2.Backends.PtmApi.Models
         [JsonProperty(PropertyName = "email", Required = Required.Always)]
         public string Email { get; set; }
 
-        /// <summary>
-        /// long is not nullable, so this field always serialises a number and AllowNull only
-        /// affects deserialisation.
-        /// </summary>
         [JsonProperty(PropertyName = "password", Required = Required.AllowNull)]
         public string Password { get; set; }
 
         [JsonProperty(PropertyName = "language", Required = Required.Always)]
         public string Language { get; set; }
         
+        /// <summary>
+        /// long is not nullable, so this field always serialises a number and AllowNull only
+        /// affects deserialisation.
+        /// </summary>
         [JsonProperty(PropertyName = "eulaAcceptedTimestamp", Required = Required.AllowNull)]
         public long EulaAcceptedTimestamp { get; set; }
     }
