@@ -54,19 +54,19 @@ public partial class App : Application
         var db = GetService<SQLiteDB>();
         var account = db.GetUserAccount();
         var token = db.GetSessionToken();
-        Page landingPage;
+        Page startPage;
 
         // Both a stored account and a session token are needed for the login screen; either
         // missing opens the landing view.
         if (account != null && token != null)
         {
-            landingPage = _serviceProvider.GetRequiredService<LoginView>();
+            startPage = _serviceProvider.GetRequiredService<LoginView>();
         }
         else
         {
-            landingPage = _serviceProvider.GetRequiredService<LandingView>();
+            startPage = _serviceProvider.GetRequiredService<LandingView>();
         }
 
-        return new Window(new NavigationPage(landingPage));
+        return new Window(new NavigationPage(startPage));
     }
 }

@@ -67,11 +67,11 @@ namespace PTM2.Services
 
             // The server language is applied only when it is in the app's language list; otherwise
             // the saved setting is kept.
-            if(userdata.Language != null && LanguageList.IsLanguageAvailable(userdata.Language, out CultureInfo? _culture))
+            if(userdata.Language != null && LanguageList.IsLanguageAvailable(userdata.Language, out CultureInfo? culture))
             {
-                _uiServices.Settings.Current.Language = _culture.Name;
+                _uiServices.Settings.Current.Language = culture.Name;
                 _uiServices.Settings.Save();
-                _uiServices.Localization.ChangeLanguage(_culture.Name); 
+                _uiServices.Localization.ChangeLanguage(culture.Name); 
             }
 
             _db.SaveUserAccount(Current);

@@ -23,10 +23,10 @@ namespace PTM2.Services
             {
                 // A flyout root navigates through its detail page; any other root gives null, and
                 // the calls below then throw.
-                if (CurrentPage is NavigationPage p1)
-                    return p1.Navigation;
-                if (CurrentPage is FlyoutPage p2)
-                    return p2.Detail.Navigation;
+                if (CurrentPage is NavigationPage navigationPage)
+                    return navigationPage.Navigation;
+                if (CurrentPage is FlyoutPage flyoutPage)
+                    return flyoutPage.Detail.Navigation;
 
                 return null;
             }
@@ -41,8 +41,8 @@ namespace PTM2.Services
         /// New Page will be pushed to back of navigation stack
         /// </summary>
         /// <typeparam name="T">Page Type</typeparam>
-        /// <param name="navigation">Null wraps every page but a FlyoutPage, which must be the root.</param>
-        public void SetPage<T>(bool? navigation = null, Action<T>? onPageSet = null) where T : Page
+        /// <param name="wrapInNavigationPage">Null wraps every page but a FlyoutPage, which must be the root.</param>
+        public void SetPage<T>(bool? wrapInNavigationPage = null, Action<T>? onPageSet = null) where T : Page
         {
             var window = Application.Current?.Windows[0];
 
@@ -55,7 +55,7 @@ namespace PTM2.Services
 
                 // True wraps the page in a NavigationPage so pushes work from it; false sets it
                 // alone as the root.
-                if (navigation ?? page is not FlyoutPage)
+                if (wrapInNavigationPage ?? page is not FlyoutPage)
                     window.Page = new NavigationPage(page);
                 else
                     window.Page = page;

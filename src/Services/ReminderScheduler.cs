@@ -127,9 +127,9 @@ namespace PTM2.Services
                 if (program.ManualTermination || programEndTime < DateTime.Now)
                     continue;
 
-                for (int dayofWeek = 0; dayofWeek < 7; dayofWeek++)
+                for (int dayOffset = 0; dayOffset < 7; dayOffset++)
                 {
-                    var date = DateTime.Today.AddDays(dayofWeek);
+                    var date = DateTime.Today.AddDays(dayOffset);
                     var weekday = date.DayOfWeek;
 
                     // Days are visited in date order, so once one is past the program's end (the
@@ -214,15 +214,15 @@ namespace PTM2.Services
                 // With N reminders the window is split into N-1 gaps: 09:00–21:00 with 4 reminders
                 // gives one every 4 hours. An end time at or before the start gives a non-positive
                 // gap, which throws here.
-                var reminderSeries = notifyBetweenRange / (expectedReminders - 1);
-                if (reminderSeries.Ticks <= 0)
-                    throw (new Exception("Invalid reminder interval: " + reminderSeries.Ticks));
+                var reminderInterval = notifyBetweenRange / (expectedReminders - 1);
+                if (reminderInterval.Ticks <= 0)
+                    throw (new Exception("Invalid reminder interval: " + reminderInterval.Ticks));
 
                 var nextReminderTime = nextRemindDay + notifyBetweenStartTime;
                 // Steps forward from the window start to the first slot not in the past, so only
                 // the next pending slot is scheduled.
                 while (nextReminderTime < DateTime.Now)
-                    nextReminderTime = nextReminderTime + reminderSeries;
+                    nextReminderTime = nextReminderTime + reminderInterval;
                 var reminder = ReminderFactory.Create(ReminderType.Exercise, nextReminderTime, exerciseCountForRemindDay);
 
                 if (!_reminderService.ScheduleReminder(reminder))

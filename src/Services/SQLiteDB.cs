@@ -209,8 +209,7 @@ namespace PTM2.Services
         {
             lock (_lock)
             {
-                var programs = _db.Table<ProgramMetaData>();
-                return programs.ToArray();
+                return _db.Table<ProgramMetaData>().ToArray();
             }
         }
 

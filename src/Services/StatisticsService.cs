@@ -27,9 +27,9 @@ namespace PTM2.Services
                 // Determine days when this exercise needs to get completed
                 int daysWithExecution = 0;
                 // Counts planned days with both ends inclusive, by calendar date.
-                for (DateTime i = startDate.Date; i.Date <= endDate.Date; i += TimeSpan.FromDays(1))
+                for (DateTime day = startDate.Date; day.Date <= endDate.Date; day += TimeSpan.FromDays(1))
                 {
-                    if (exercise.IsPlannedForWeekDay(i.DayOfWeek))
+                    if (exercise.IsPlannedForWeekDay(day.DayOfWeek))
                         daysWithExecution++;
                 }
 
@@ -63,12 +63,12 @@ namespace PTM2.Services
                 exerciseRates.Add(exercise, rate);
             }
 
-            var nonNullRates = exerciseRates.Where(x => !double.IsNaN(x.Value));
+            var validRates = exerciseRates.Where(x => !double.IsNaN(x.Value));
 
             return new ProgramStatistics
             {
                 ExerciseCompletionRates = exerciseRates,
-                ProgramCompletionRate = nonNullRates.Any() ? nonNullRates.Average(x => x.Value) : 0
+                ProgramCompletionRate = validRates.Any() ? validRates.Average(x => x.Value) : 0
             };
         }
 
