@@ -77,12 +77,12 @@ namespace PTM2.ViewModels
 
             // Reading this property and assigning it through the setter also saves settings once
             // at construction.
-            RememberLogin = _services.Settings.Current.RememberBankIdLogin!;
+            RememberLogin = _services.Settings.Current.RememberBankIdLogin;
 
             // Init message with "auth on same client" because the app might be opened soon, this
             // is replaced with a different message if this process is aborted for some reason.
             var textKey = BankIdMessages.GetLocalizationKey(BankIdMessages.UserMessageCodes.RFA20_Message_AuthOnMobile);
-            StatusMessage = _services.Localization.NativeOrEnglish(textKey!) ?? "";
+            StatusMessage = _services.Localization.NativeOrEnglish(textKey) ?? "";
         }
 
         public void OnAppearing()
@@ -117,7 +117,7 @@ namespace PTM2.ViewModels
 
             MainThread.BeginInvokeOnMainThread(() => {
                 var textKey = BankIdMessages.GetLocalizationKey(BankIdMessages.UserMessageCodes.RFA6_UserCancelled);
-                StatusMessage = _services.Localization.NativeOrEnglish(textKey!) ?? "";
+                StatusMessage = _services.Localization.NativeOrEnglish(textKey) ?? "";
                 IsLoading = false;
             });
         }
@@ -139,12 +139,12 @@ namespace PTM2.ViewModels
                 if (useOtherDevice)
                 {
                     var textKey = BankIdMessages.GetLocalizationKey(BankIdMessages.UserMessageCodes.RFA1_OpenApp);
-                    StatusMessage = _services.Localization.NativeOrEnglish(textKey!) ?? "";
+                    StatusMessage = _services.Localization.NativeOrEnglish(textKey) ?? "";
                 }
                 else
                 {
                     var textKey = BankIdMessages.GetLocalizationKey(BankIdMessages.UserMessageCodes.RFA14B_SearchingApp_NoToken_PrepareAnotherDevice);
-                    StatusMessage = _services.Localization.NativeOrEnglish(textKey!) ?? "";
+                    StatusMessage = _services.Localization.NativeOrEnglish(textKey) ?? "";
                 }
             });
             _request = await _backends.BankId.CreateAuthRequest(useOtherDevice);
@@ -186,7 +186,7 @@ namespace PTM2.ViewModels
                 // Could not use reactive pattern here, since we poll request ourselves.
                 MainThread.BeginInvokeOnMainThread(() => {
                     var textKey = BankIdMessages.GetMessageCodeKey(auth);
-                    StatusMessage = _services.Localization.NativeOrEnglish(textKey!) ?? "";
+                    StatusMessage = _services.Localization.NativeOrEnglish(textKey) ?? "";
                     
                     // Only this hint shows the QR code. Each poll replaces its value, so the
                     // displayed code follows the latest Collect result.
@@ -292,7 +292,7 @@ namespace PTM2.ViewModels
         private void OnAuthenticationFailed(BankIdAuthRequest auth)
         {
             var textKey = BankIdMessages.GetMessageCodeKey(auth);
-            StatusMessage = _services.Localization.NativeOrEnglish(textKey!) ?? "";
+            StatusMessage = _services.Localization.NativeOrEnglish(textKey) ?? "";
             IsLoading = false;
         }
 

@@ -42,8 +42,8 @@ namespace PTM2.ViewModels
         public bool UsaMapVisible => _account.Current.AccountRegion == ApiRegion.Usa;
         public bool RowMapVisible => _account.Current.AccountRegion == ApiRegion.Row;
 
-        public Style UsaLabelStyle => (_account.Current.AccountRegion == ApiRegion.Usa) ? SelectedRegion : UnselectedRegion;
-        public Style RowLabelStyle => (_account.Current.AccountRegion == ApiRegion.Row) ? SelectedRegion : UnselectedRegion;
+        public Style UsaLabelStyle => (_account.Current.AccountRegion == ApiRegion.Usa) ? SelectedRegionLabelStyle : UnselectedRegionLabelStyle;
+        public Style RowLabelStyle => (_account.Current.AccountRegion == ApiRegion.Row) ? SelectedRegionLabelStyle : UnselectedRegionLabelStyle;
 
         public Style UsaFrameStyle => (_account.Current.AccountRegion == ApiRegion.Usa) ? SelectedRegionFrameStyle : UnselectedRegionFrameStyle;
         public Style RowFrameStyle => (_account.Current.AccountRegion == ApiRegion.Row) ? SelectedRegionFrameStyle : UnselectedRegionFrameStyle;
@@ -159,7 +159,7 @@ namespace PTM2.ViewModels
         /// These style getters build a new Style on every read, so each property change binds fresh
         /// instances.
         /// </summary>
-        Style UnselectedRegion => new Style(typeof(Label))
+        Style UnselectedRegionLabelStyle => new Style(typeof(Label))
         {
             Setters =
             {
@@ -168,7 +168,7 @@ namespace PTM2.ViewModels
             }
         };
 
-        Style SelectedRegion => new Style(typeof(Label))
+        Style SelectedRegionLabelStyle => new Style(typeof(Label))
         {
             Setters =
             {
@@ -215,9 +215,9 @@ namespace PTM2.ViewModels
             if (Microsoft.Maui.Controls.Application.Current is null)
                 return default;
 
-            if (Microsoft.Maui.Controls.Application.Current.Resources.TryGetValue(name, out var value) && value is T color)
+            if (Microsoft.Maui.Controls.Application.Current.Resources.TryGetValue(name, out var value) && value is T resource)
             {
-                return color;
+                return resource;
             }
             return default;
         }

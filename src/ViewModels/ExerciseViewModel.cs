@@ -33,7 +33,6 @@ namespace PTM2.ViewModels
             _backends = backends;
             _ptManager = ptManager;
             _db = db;
-            _pt = ptManager;
             cancellationTokenSource = new CancellationTokenSource();
 
             // This starts a sync on construction, so the page shows the refreshing title until a
@@ -109,14 +108,14 @@ namespace PTM2.ViewModels
                 // If programs were downloaded, parse and save them to the local database
                 if (programs != null)
                 {
-                    await _pt.ParseProgramsFromMetaDataAsync(programs, cancellationToken);
+                    await _ptManager.ParseProgramsFromMetaDataAsync(programs, cancellationToken);
 
                     // An account reset during parsing stops the parsed programs from being written
                     // over the stored offline copy.
                     if (cancellationToken.IsCancellationRequested)
                         return;
 
-                    _db.SaveOfflinePrograms(_pt.User.Programs);
+                    _db.SaveOfflinePrograms(_ptManager.User.Programs);
                 }
                 else
                 {
@@ -124,7 +123,7 @@ namespace PTM2.ViewModels
                     // parsed but not saved again.
                     var offlineData = _db.GetOfflinePrograms();
                     
-                    await _pt.ParseProgramsFromMetaDataAsync(offlineData, cancellationToken);
+                    await _ptManager.ParseProgramsFromMetaDataAsync(offlineData, cancellationToken);
 
                     if (cancellationToken.IsCancellationRequested)
                         return;
@@ -183,17 +182,17 @@ namespace PTM2.ViewModels
 
                 // The program is matched by the exercise's Guid. found is null when no program
                 // shares it.
-                var found = _pt.User.Programs.Find(o => o.Guid == exercise.Exercise?.Guid);
+                var found = _ptManager.User.Programs.Find(o => o.Guid == exercise.Exercise?.Guid);
 
-                _pt.User.ActiveProgram = found;
-                _pt.User.ActiveExercise = exercise.Exercise;
+                _ptManager.User.ActiveProgram = found;
+                _ptManager.User.ActiveExercise = exercise.Exercise;
                 
                 // The details page gets whichever list holds the tapped exercise, so sliding stays
                 // within the "Next" or the "Later today" group.
-                var bFound = currentExercises.Find(e => e.Id == exercise.Exercise?.Id) != null;
+                var inCurrentExercises = currentExercises.Find(e => e.Id == exercise.Exercise?.Id) != null;
 
                 // Show the details with the list the exercise belongs to
-                if (bFound)
+                if (inCurrentExercises)
                 {
                     _ = _services.Navigation.PushPage<ExerciseDetailsView>(true, (page) =>
                     {
@@ -246,7 +245,7 @@ namespace PTM2.ViewModels
                 
                 // The title is the recipient of the program owning the first shown exercise, or
                 // empty if none matches.
-                var program = _pt.User.Programs.Find(o => o.Guid == firstExercise.Guid);
+                var program = _ptManager.User.Programs.Find(o => o.Guid == firstExercise.Guid);
                 return program?.RecipientName ?? "";
             }
         }
@@ -265,7 +264,7 @@ namespace PTM2.ViewModels
             for (int i = 1; i < 7; i++)
             {
                 newDayToCheck = DateTime.Now.AddDays(i);
-                foreach (var program in _pt.User.Programs)
+                foreach (var program in _ptManager.User.Programs)
                 {
                     // Only programs whose EndDate falls on or after the tested day count.
                     // StartDate is not checked here.
@@ -286,7 +285,7 @@ namespace PTM2.ViewModels
         {
             get
             {
-                if (_pt.User.Programs.Count > 0)
+                if (_ptManager.User.Programs.Count > 0)
                 {
                     var nextDate = NextExerciseDate();
 
@@ -307,7 +306,7 @@ namespace PTM2.ViewModels
         public void UpdateShownExercises()
         {
             var timeInterval = TimeSpan.FromHours(1);
-            var runningPrograms = _pt.User.ActivePrograms;
+            var runningPrograms = _ptManager.User.ActivePrograms;
             var executions = _db.GetStoredExecutions();
 
             var currentExerciseGroup = new ExerciseListGroup(AppResources.ExerciseView_Header_Next, isExecuted: false);
@@ -326,22 +325,20 @@ namespace PTM2.ViewModels
                 {
                     if (program.HasEnded) continue;
 
-                    // Despite its name, this holds every stored execution of the exercise, not
-                    // only today's.
-                    var execsToday = executions.Where(o => o.ExerciseId == exer.Id)?.ToList();
+                    var exerciseExecutions = executions.Where(o => o.ExerciseId == exer.Id)?.ToList();
 
-                    var execsToday2 =
-                        execsToday.Where(o => TimeUtils.UnixTimeToDateTime(o.ExecutedAt).Date == DateTime.UtcNow.Date)
+                    var execsSincePlannedDay =
+                        exerciseExecutions.Where(o => TimeUtils.UnixTimeToDateTime(o.ExecutedAt).Date == DateTime.UtcNow.Date)
                             ?.ToList();
 
                     var lastExecutedTime = DateTime.MinValue;
-                    if (execsToday is { Count: > 0 })
+                    if (exerciseExecutions is { Count: > 0 })
                     {
-                        lastExecutedTime = TimeUtils.UnixTimeToDateTime(execsToday.Max(o => o.ExecutedAt));
+                        lastExecutedTime = TimeUtils.UnixTimeToDateTime(exerciseExecutions.Max(o => o.ExecutedAt));
                     }
 
-                    // Today ends true only when a planned day is found within the loop.
-                    var Today = false;
+                    // isPlanned ends true only when a planned day is found within the loop.
+                    var isPlanned = false;
                     int totalRequiredExecToday = 0;
 
                     // Go backwards a maximum of 7 days to get to the next recorded exercise
@@ -359,11 +356,11 @@ namespace PTM2.ViewModels
                             break;
 
                         // If the exercise is planned for this day, count its executions since then
-                        Today = exer.IsPlannedForWeekDay(dayToTest.DayOfWeek);
-                        if (Today == true)
+                        isPlanned = exer.IsPlannedForWeekDay(dayToTest.DayOfWeek);
+                        if (isPlanned == true)
                         {
                             totalRequiredExecToday = (int)exer.TimesPerDay[dayToTest.DayOfWeek];
-                            execsToday2 = execsToday?.Where(o =>
+                            execsSincePlannedDay = exerciseExecutions?.Where(o =>
                                     o.ExecutedAt > TimeUtils.DateTimeToUnixTimestamp(dayToTest.Date) &&
                                     o.ExecutedAt < TimeUtils.DateTimeToUnixTimestamp(DateTime.Now.EndOfDay()))
                                 ?.ToList();
@@ -375,7 +372,7 @@ namespace PTM2.ViewModels
                                 if (lastExecutedTime.Date != DateTime.Now.Date)
                                 {
                                     // Case where the executions are too late (for example 3 weeks after exercise day)
-                                    Today = false;
+                                    isPlanned = false;
                                     break;
                                 }
                             }
@@ -387,23 +384,23 @@ namespace PTM2.ViewModels
                         dayToTest = dayToTest.Subtract(TimeSpan.FromDays(1));
                     }
 
-                    if (Today == true)
+                    if (isPlanned == true)
                     {
                         // If we have done enough exercises today the number shouldn't go over requiredExecutions
-                        if (execsToday2?.Count >= totalRequiredExecToday)
+                        if (execsSincePlannedDay?.Count >= totalRequiredExecToday)
                         {
                             // Make sure nothing inside this "if" has an else that adds an exercise to the list
                         }
                         else
                         {
 
-                            if (execsToday?.Count > 0)
+                            if (exerciseExecutions?.Count > 0)
                             {
-                                execsToday = execsToday.OrderByDescending(o => o.ExecutedAt).ToList();
+                                exerciseExecutions = exerciseExecutions.OrderByDescending(o => o.ExecutedAt).ToList();
                                 // If the newest execution is under an hour old, the next
                                 // repetition goes into "Later today" instead of "Next".
                                 if (DateTime.UtcNow -
-                                    TimeUtils.UnixTimeToDateTime((execsToday.First()).ExecutedAt) < timeInterval)
+                                    TimeUtils.UnixTimeToDateTime((exerciseExecutions.First()).ExecutedAt) < timeInterval)
                                 {
                                     nextExercises.Add(exer);
                                     nextExerciseGroup.Add(new ExerciseListItem
@@ -482,7 +479,6 @@ namespace PTM2.ViewModels
         private readonly BackendServices _backends;
         private readonly PTManager _ptManager;
         private readonly SQLiteDB _db;
-        private readonly PTManager _pt;
         private CancellationTokenSource cancellationTokenSource;
         private bool isRefreshing;
         private Task? refreshTask;

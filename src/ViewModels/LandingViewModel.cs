@@ -292,8 +292,8 @@ namespace PTM2.ViewModels
         {
             // Clearing the selection lets the same item be picked again; the null that follows is
             // ignored by the property setters.
-            var lw = sender as CollectionView;
-            if (lw != null) lw.SelectedItem = null;
+            var collectionView = sender as CollectionView;
+            if (collectionView != null) collectionView.SelectedItem = null;
         }
 
         private readonly Page _languageListPage;

@@ -140,9 +140,7 @@ namespace PTM2.ViewModels
                 }
                 else if (visibleUI == Mode.UseExisting)
                 {
-                    // Null-safe: a null password compares as false, so the button stays disabled;
-                    // the minimum accepted length is 6 characters.
-                    bool passwordMatch  = password?.Length >= 6;
+                    bool passwordMatch  = Validation.PasswordIsValid(password);
                     bool emailMatch     = Validation.EmailAddressIsValid(email);
                     return emailMatch && passwordMatch;
                 }
@@ -219,9 +217,9 @@ namespace PTM2.ViewModels
             else
             {
                 // Outside the two form modes no request is sent; the spinner shows and a one-shot
-                // Timer switches to Failure after 3000 ms (period -1 means it fires once). The field
-                // keeps the timer from being collected before it fires.
-                failureTimer = new Timer(x => OnFailure(), null, 3000, -1);
+                // Timer switches to Failure after 3000 ms. The field keeps the timer from being
+                // collected before it fires.
+                failureTimer = new Timer(x => OnFailure(), null, 3000, Timeout.Infinite);
                 SetVisibleUI(Mode.Pending); 
                 return;
             }

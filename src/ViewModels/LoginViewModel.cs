@@ -21,7 +21,7 @@ namespace PTM2.ViewModels
     /// </summary>
     public class LoginViewModel : BaseViewModel, IRecipient<LanguageChangedMessage>
     {
-        private readonly UIServices _service;
+        private readonly UIServices _services;
         private readonly AccountManager _account;
         private readonly PtmApi _ptmApi;
         private readonly SQLiteDB _db;
@@ -87,7 +87,7 @@ namespace PTM2.ViewModels
 
         public LoginViewModel(UIServices services, AccountManager account, PtmApi ptmApi, SQLiteDB db)
         {
-            _service            = services;
+            _services           = services;
             _account            = account;
             _ptmApi             = ptmApi;
             _db                 = db;
@@ -121,8 +121,8 @@ namespace PTM2.ViewModels
             if (result == LoginResult.Success)
             {
                 // Send user language to server.
-                var badm = new UserData { Language = _service.Localization.CurrentLocale.Name };
-                await _ptmApi.UpdateUserInfo(badm);
+                var userData = new UserData { Language = _services.Localization.CurrentLocale.Name };
+                await _ptmApi.UpdateUserInfo(userData);
 
                 // Returns straight away, so controls stay disabled while navigation happens; every
                 // non-success path falls through and enables them again.
@@ -130,7 +130,7 @@ namespace PTM2.ViewModels
                 return;
             }
             else if (result == LoginResult.UnverifiedEmail)
-                await _service.Navigation.PushPage<ConfirmAccountView>();
+                await _services.Navigation.PushPage<ConfirmAccountView>();
             else if (result == LoginResult.InvalidCredentials)
                 await UIServices.DisplayAlert(
                     AppResources.LoginView_Popup_Title_LoginFailure,
@@ -168,7 +168,7 @@ namespace PTM2.ViewModels
                 else
                 {
                     _account.Reset();
-                    _service.Navigation.ResetToLandingPage();
+                    _services.Navigation.ResetToLandingPage();
                 }
             }
             else
@@ -182,7 +182,7 @@ namespace PTM2.ViewModels
 
         private async Task OnCreateAccountPressed()
         {
-            await _service.Navigation.PushPage<CreateAccountView>();
+            await _services.Navigation.PushPage<CreateAccountView>();
         }
 
         private async void OnForgotPasswordPressed()
@@ -243,17 +243,17 @@ namespace PTM2.ViewModels
             {
                 if (!_account.Current.EmailVerified)
                 {
-                    _service.Navigation.SetPage<ConfirmAccountView>();
+                    _services.Navigation.SetPage<ConfirmAccountView>();
                     return;
                 }
             }
             else
             {
-                _service.Navigation.SetPage<LinkEmailView>();
+                _services.Navigation.SetPage<LinkEmailView>();
                 return;
             }
 
-            _service.Navigation.SetPage<MainPage>();
+            _services.Navigation.SetPage<MainPage>();
         }
 
         public void Receive(LanguageChangedMessage message)

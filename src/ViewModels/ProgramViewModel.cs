@@ -167,10 +167,10 @@ namespace PTM2.ViewModels
                         // Groups are matched by exact organization name and appear in first-seen
                         // order, for example programs from A, B, A give two groups: A with two
                         // programs and B with one.
-                        var og = expiredPrograms.Find(x => x.OrganizationName == program.OrganizationName);
+                        var group = expiredPrograms.Find(x => x.OrganizationName == program.OrganizationName);
 
-                        if (og != null)
-                            og.Add(program);
+                        if (group != null)
+                            group.Add(program);
                         else
                         {
                             expiredPrograms.Add(new OrganizationGroup { OrganizationName = program.OrganizationName });
@@ -179,10 +179,10 @@ namespace PTM2.ViewModels
                     }
                     else
                     {
-                        var og = validPrograms.Find(x => x.OrganizationName == program.OrganizationName);
+                        var group = validPrograms.Find(x => x.OrganizationName == program.OrganizationName);
 
-                        if (og != null)
-                            og.Add(program);
+                        if (group != null)
+                            group.Add(program);
                         else
                         {
                             validPrograms.Add(new OrganizationGroup { OrganizationName = program.OrganizationName });
