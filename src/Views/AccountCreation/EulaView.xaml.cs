@@ -18,7 +18,7 @@ public partial class EulaView : ContentPage
     {
         if (BindingContext is ViewModels.EulaViewModel vm && !vm.IsEulaAccepted && vm.LoggedIn)
         {
-            ((ViewModels.EulaViewModel)BindingContext).DeclineButtonPressed.Execute(null);
+            vm.DeclineButtonPressed.Execute(null);
             return true;
         }
         return false;

@@ -135,13 +135,13 @@ public partial class BarChart : ContentView
             
             // Scale is twice MaxValue, so a value equal to MaxValue fills half the height.
             // Example: MaxValue 10, value 10, target 5 gives realPercent 0.5 and targetPercent
-            // 0.25. That yields barHeight 50, realHeight 25, spacer 25 and a top row of 50.
-            double maxValue = Data.MaxValue * 2;
+            // 0.25. That yields barHeight 50, gapHeight 25, lowerLevelHeight 25 and a top row of 50.
+            double scale = Data.MaxValue * 2;
             
             for (int i = 0; i < Data.Values.Count; i++)
             {
-                double targetPercent = Data.Values[i].target / maxValue;
-                double realPercent = Data.Values[i].value / maxValue;
+                double targetPercent = Data.Values[i].target / scale;
+                double realPercent = Data.Values[i].value / scale;
                 
                 // ak je hodnota väčšia ako 100%, znamená to, že presiahol cieľ (target)
                 // ak presiahne príliš obmedzíme ho
@@ -155,13 +155,13 @@ public partial class BarChart : ContentView
                 double barHeight = Math.Abs(targetPercent > realPercent ? targetPercent * 100 : realPercent * 100);
                 barHeight = barHeight > 100 ? 100 : barHeight;
 
-                double realHeight = Math.Abs(targetPercent - realPercent) * 100;
-                realHeight = realHeight > 100 ? 100 : realHeight;
+                double gapHeight = Math.Abs(targetPercent - realPercent) * 100;
+                gapHeight = gapHeight > 100 ? 100 : gapHeight;
                 
                 // The rows stack top to bottom: empty space, the gap between the two levels, then
                 // the lower of the two levels.
-                double spacer = targetPercent < realPercent ? targetPercent * 100 : realPercent * 100;
-                spacer = spacer > 100 ? 100 : spacer;
+                double lowerLevelHeight = targetPercent < realPercent ? targetPercent * 100 : realPercent * 100;
+                lowerLevelHeight = lowerLevelHeight > 100 ? 100 : lowerLevelHeight;
 
                 // vytvaranie elementov
                 var innerGrid = new Grid
@@ -169,19 +169,19 @@ public partial class BarChart : ContentView
                     RowDefinitions =
                     {
                         new RowDefinition { Height = new GridLength(100 - barHeight, GridUnitType.Star) },
-                        new RowDefinition { Height = new GridLength(realHeight, GridUnitType.Star) },
-                        new RowDefinition { Height = new GridLength(spacer, GridUnitType.Star) },
+                        new RowDefinition { Height = new GridLength(gapHeight, GridUnitType.Star) },
+                        new RowDefinition { Height = new GridLength(lowerLevelHeight, GridUnitType.Star) },
                     },
                     RowSpacing = 0
                 };
 
                 // Only the coloured bar is exposed to accessibility. Its hint carries the value
                 // and the local date.
-                var targetBar = new BoxView { Style = ChartBarStyle, WidthRequest = 40, BackgroundColor = color};
-                targetBar.SetValue(AutomationProperties.IsInAccessibleTreeProperty, true);
-                targetBar.SetValue(SemanticProperties.HintProperty, $"{PropertyName}: {Data.Values[i].value} . {Data.Values[i].executedAt.ToLocalTime().ToShortDateString()}");
+                var valueBar = new BoxView { Style = ChartBarStyle, WidthRequest = 40, BackgroundColor = color};
+                valueBar.SetValue(AutomationProperties.IsInAccessibleTreeProperty, true);
+                valueBar.SetValue(SemanticProperties.HintProperty, $"{PropertyName}: {Data.Values[i].value} . {Data.Values[i].executedAt.ToLocalTime().ToShortDateString()}");
 
-                var realBar = new BoxView
+                var targetMarker = new BoxView
                 {
                     CornerRadius = new CornerRadius(0),
                     WidthRequest = 50,
@@ -196,22 +196,22 @@ public partial class BarChart : ContentView
                 // This default layout applies when the value is at least the target. The coloured
                 // bar spans the gap and lower rows, so it ends at the achieved level. The marker
                 // sits at the top of the lower row, which is the target level.
-                innerGrid.Add(targetBar, 0, 1);
-                Grid.SetRowSpan(targetBar, 2);
-                innerGrid.Add(realBar, 0, 2);
+                innerGrid.Add(valueBar, 0, 1);
+                Grid.SetRowSpan(valueBar, 2);
+                innerGrid.Add(targetMarker, 0, 2);
                 
                 // When the target is higher, the coloured bar keeps only the lower row, which is
                 // the achieved level. The marker moves up to the target level.
                 if (Data.Values[i].target > Data.Values[i].value)
                 {
-                    Grid.SetRow(targetBar, 2);
-                    Grid.SetRowSpan(targetBar, 1);
-                    Grid.SetRow(realBar, 1);
+                    Grid.SetRow(valueBar, 2);
+                    Grid.SetRowSpan(valueBar, 1);
+                    Grid.SetRow(targetMarker, 1);
                 }
                 else if(targetPercent == realPercent)
                 {
-                    Grid.SetRow(realBar, 1);
-                    Grid.SetRowSpan(realBar, 2);
+                    Grid.SetRow(targetMarker, 1);
+                    Grid.SetRowSpan(targetMarker, 2);
                 }
 
                 ChartGrid.AddWithSpan(innerGrid, 0, i, 1, 1);

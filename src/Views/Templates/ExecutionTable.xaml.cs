@@ -19,9 +19,9 @@ public partial class ExecutionTable : ContentView
     }
     
     static void OnExecutionsChanged(BindableObject bindable, object oldValue, object newValue) {
-        var new_list = (List<ExecutionItem>) newValue;
-        var sel = bindable as ExecutionTable;
-        sel?.UpdateTable(new_list);
+        var executions = (List<ExecutionItem>) newValue;
+        var table = bindable as ExecutionTable;
+        table?.UpdateTable(executions);
     }
     public static BindableProperty ScopeBeginProperty =
         BindableProperty.Create(nameof(ScopeBegin), typeof(int), typeof(ExecutionTable), -1,
@@ -127,7 +127,7 @@ public partial class ExecutionTable : ContentView
             
         if (executions == null || executions.Count <= 0) return;
             
-        string? date = null;
+        string? lastShownDate = null;
         
         List<string> processedProperties = new List<string>();
         GenerateColumn("Time");
@@ -149,27 +149,27 @@ public partial class ExecutionTable : ContentView
             // ExecutedAt is Unix time; converting to local time first makes the day grouping and
             // displayed times follow the device time zone.
             var execTime = TimeUtils.UnixTimeToDateTime(exec.ExecutedAt).ToLocalTime();
-            var today = execTime.ToShortDateString();
+            var dateText = execTime.ToShortDateString();
             
             // Only the first row of a run of consecutive executions on the same local day shows
             // the date; following rows get an empty label, e.g. three executions on one day show
             // the date, "", "". If another day comes between, the date is shown again.
-            if (today != date) {
-                date = today;
+            if (dateText != lastShownDate) {
+                lastShownDate = dateText;
             }
             else {
-                today = "";
+                dateText = "";
             }
             
             DateStack.Children.Add(new Label()
             {
-                Text = today,
+                Text = dateText,
                 Style = ParamLblStyle
             });
 
-            if (paramStacks.TryGetValue("Time", out var stacTime))
+            if (paramStacks.TryGetValue("Time", out var timeStack))
             {
-                stacTime.Children.Add(new Label{
+                timeStack.Children.Add(new Label{
                     Text = execTime.ToShortTimeString(),
                     Style = ParamLblStyle
                 });
@@ -180,34 +180,34 @@ public partial class ExecutionTable : ContentView
                 var rows = paramStacks[propertyName].Children.Count;
                 switch (propertyName) {
                     case "repeats":
-                        var iprop = exec.GetProperty<int>(propertyName);
-                        if (iprop == 0) break;
-                        AddValueLabel(propertyName, iprop);
+                        var repeats = exec.GetProperty<int>(propertyName);
+                        if (repeats == 0) break;
+                        AddValueLabel(propertyName, repeats);
                         break;
                     case "series":
-                        var iprop2 = exec.GetProperty<int>(propertyName);
-                        if (iprop2 == 0) break;
-                        AddValueLabel(propertyName, iprop2);
+                        var series = exec.GetProperty<int>(propertyName);
+                        if (series == 0) break;
+                        AddValueLabel(propertyName, series);
                         break;
                     case "duration":
-                        var fprop = exec.GetProperty<float>(propertyName);
-                        if (fprop == 0) break;
-                        AddValueLabel(propertyName, fprop);
+                        var duration = exec.GetProperty<float>(propertyName);
+                        if (duration == 0) break;
+                        AddValueLabel(propertyName, duration);
                         break;
                     case "weight":
-                        var wprop = exec.GetProperty<string>(propertyName);
-                        if (wprop == null) break;
+                        var weight = exec.GetProperty<string>(propertyName);
+                        if (weight == null) break;
                         // The weight is shown as the original text with its unit, e.g. "12.5kg".
                         // It is added only when the text without the unit parses as a float, read
                         // with the invariant culture it was written with; other text gets the empty
                         // label below.
-                        if (wprop.Contains("kg")) {
-                            if (float.TryParse(wprop.Replace("kg", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out float vvprop))
-                                AddValueLabel(propertyName, wprop);
+                        if (weight.Contains("kg")) {
+                            if (float.TryParse(weight.Replace("kg", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+                                AddValueLabel(propertyName, weight);
                         }
-                        else if (wprop.Contains("lb")) {
-                            if (float.TryParse(wprop.Replace("lb", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out float valprop))
-                                AddValueLabel(propertyName, wprop);
+                        else if (weight.Contains("lb")) {
+                            if (float.TryParse(weight.Replace("lb", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+                                AddValueLabel(propertyName, weight);
                         }
                         break;
                 }
