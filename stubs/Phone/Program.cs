@@ -38,7 +38,7 @@ namespace Phone
             // Every page shown in the window gets a handler, so it navigates and shows alerts.
             window.DescendantAdded += (_, e) => GiveHandler(e.Element, context);
             GiveHandler(window.Page!, context);
-            foreach (var element in ((IVisualTreeElement)window.Page!).GetVisualTreeDescendants().OfType<Element>())
+            foreach (var element in window.Page!.GetVisualTreeDescendants().OfType<Element>())
                 GiveHandler(element, context);
 
             ((IWindow)window).Created();

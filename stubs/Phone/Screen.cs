@@ -148,7 +148,7 @@ namespace Phone
                 case Layout layout:
                     // What a screen reader says for a group that shows no text (e.g. an image tile).
                     if (SemanticProperties.GetDescription(layout) is { Length: > 0 } description
-                        && !((IVisualTreeElement)layout).GetVisualTreeDescendants().OfType<Label>().Any())
+                        && !layout.GetVisualTreeDescendants().OfType<Label>().Any())
                         lines.Add(description);
                     foreach (var child in layout.Children)
                         Walk(child as Element, lines);

@@ -152,7 +152,7 @@ foreach (var region in Store.Regions)
             var user = new User
             {
                 Email = email, Password = password, Region = region, Language = Str(body, "language"),
-                Eula = body["eulaAcceptedTimestamp"]?.GetValue<long>() ?? 0
+                EulaAcceptedTimestamp = body["eulaAcceptedTimestamp"]?.GetValue<long>() ?? 0
             };
             store.Users.Add(user);
             store.SendVerificationMail(user, Base(request));
@@ -168,7 +168,7 @@ foreach (var region in Store.Regions)
             user.Email = Str(body, "email") ?? user.Email;
             user.Language = Str(body, "language") ?? user.Language;
             long eula = body["eulaAcceptedTimestamp"]?.GetValue<long>() ?? 0;
-            if (eula > 0) user.Eula = eula;
+            if (eula > 0) user.EulaAcceptedTimestamp = eula;
             return Results.NoContent();
         }
     });

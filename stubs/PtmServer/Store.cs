@@ -37,7 +37,7 @@ namespace PtmServer
         public bool Verified { get; set; }
         public string Region { get; set; } = "row";
         public string? Language { get; set; }
-        public long Eula { get; set; }
+        public long EulaAcceptedTimestamp { get; set; }
         public string? PersonalNumber { get; set; }
         public List<Assignment> Programs { get; } = [];
         public List<Execution> Executions { get; } = [];
@@ -45,7 +45,7 @@ namespace PtmServer
         public object ToUserData() => new
         {
             id = Id, email = Email, emailVerified = Verified, language = Language,
-            hasPassword = Password != null, eulaAcceptedTimestamp = Eula
+            hasPassword = Password != null, eulaAcceptedTimestamp = EulaAcceptedTimestamp
         };
     }
 

@@ -10,11 +10,11 @@ using Xunit;
 namespace PTM2.Tests
 {
     /// <summary>
-    /// Jobs 11, 12, 13 and 15 on the sample data: anna@example.com with a current and an ended program.
+    /// The main page, today's exercises, exercise details and programs on the sample data: anna@example.com with a current and an ended program.
     /// </summary>
     public class ProgramTests(PtmServer server) : IClassFixture<PtmServer>
     {
-        public const string AnnaGuid = "5d0c3b8e-2f6a-4b71-9c3d-7e1a2b4c6d80";
+        public const string KneeProgramGuid = "5d0c3b8e-2f6a-4b71-9c3d-7e1a2b4c6d80";
 
         public static readonly string[] Login = [.. PhoneRun.Login("anna@example.com", "Passw0rd!"), "wait 5"];
 
@@ -56,8 +56,8 @@ namespace PTM2.Tests
             Assert.DoesNotContain("Arm circles", list);
             Assert.Contains("(ExerciseDetailsView) ====", PhoneRun.LastPage(output));
 
-            var dir = Path.Combine(phone.Home, "programs", AnnaGuid);
-            var cache = File.ReadAllBytes(Path.Combine(dir, Crypto.HashMd5(AnnaGuid) + ".dat"));
+            var dir = Path.Combine(phone.Home, "programs", KneeProgramGuid);
+            var cache = File.ReadAllBytes(Path.Combine(dir, Crypto.HashMd5(KneeProgramGuid) + ".dat"));
             Assert.DoesNotContain("PRINTOUT", Encoding.UTF8.GetString(cache));
             Assert.Contains("Knee and arm strength", Crypto.ChaCha20Decrypt(cache, "7b3e1f0a-4c2d-4e8b-9a61-2f5d8c0b3a11"));
             Assert.True(Directory.GetFiles(Path.Combine(dir, "image")).Length >= 5);
@@ -107,7 +107,7 @@ namespace PTM2.Tests
     }
 
     /// <summary>
-    /// Runs that start their own server stand-in: offline use (job 19), and changed data.
+    /// Runs that start their own server stand-in: offline use, and changed data.
     /// </summary>
     public class OwnServerProgramTests
     {
@@ -183,7 +183,7 @@ namespace PTM2.Tests
             Assert.Contains("==== Arm circles (ExerciseDetailsView) ====", output);
             const string shoulder = "a91f6e27-3c84-4d2b-8e5f-1b7c9d0e2f43";
             var stored = phone.InHome(db => db.GetStoredExecutions());
-            Assert.Equal([ProgramTests.AnnaGuid, shoulder], stored.Where(e => e.Id?.StartsWith("ex-") != true).Select(e => e.ProgramId));
+            Assert.Equal([ProgramTests.KneeProgramGuid, shoulder], stored.Where(e => e.Id?.StartsWith("ex-") != true).Select(e => e.ProgramId));
             var items = System.Text.Json.JsonDocument.Parse(ProgramTests.ServerExecutions(server)).RootElement.GetProperty("items").EnumerateArray();
             Assert.All(items.Where(e => e.GetProperty("exerciseId").GetString() == "B201"), e => Assert.Equal(shoulder, e.GetProperty("programId").GetString()));
         }
@@ -198,7 +198,7 @@ namespace PTM2.Tests
             int Column(DayOfWeek day) => day == DayOfWeek.Sunday ? 7 : (int)day;
             string Zeros(string id) => string.Concat(Enumerable.Range(1, 7).Select(c =>
                 $"<DATAFIELD ID=\"{id}.1\" ColumnIndex=\"{c}\" Type=\"0.5\" UnitId=\"0.6\" NumericValue=\"{(c == Column(tomorrow.DayOfWeek) ? 1 : 0)}\" />"));
-            var xmlFile = Path.Combine(data, "programs", ProgramTests.AnnaGuid + ".xml");
+            var xmlFile = Path.Combine(data, "programs", ProgramTests.KneeProgramGuid + ".xml");
             var xml = File.ReadAllText(xmlFile);
             int first = xml.IndexOf("</DATAFIELDS>");
             xml = xml[..first] + Zeros("A101") + xml[first..];
@@ -216,7 +216,7 @@ namespace PTM2.Tests
     }
 
     /// <summary>
-    /// Rules the program jobs rest on: reading a PTSet, and a program the gateway no longer has.
+    /// Rules the program pages rest on: reading a PTSet, and a program the gateway no longer has.
     /// </summary>
     public class ProgramRulesTests
     {
@@ -235,13 +235,13 @@ namespace PTM2.Tests
 
         static PTProgramData Sample(bool startDayColumns = false)
         {
-            var file = Path.Combine(Path.GetDirectoryName(PhoneRun.StubDll("PtmServer"))!, "data", "programs", ProgramTests.AnnaGuid + ".xml");
+            var file = Path.Combine(Path.GetDirectoryName(PhoneRun.StubDll("PtmServer"))!, "data", "programs", ProgramTests.KneeProgramGuid + ".xml");
             var xml = File.ReadAllText(file).Replace("{{GATEWAY}}", "https://127.0.0.1:9/PT_IntegrationService/api/PTSet");
             // The start-day setting stands on an indented line of its own.
             if (startDayColumns)
                 xml = xml.Replace("<appSettings><add key=\"TON.Diary.DiaryLblType\" value=\"0\" />",
                     "<appSettings>\n    <add key=\"TON.Diary.DiaryLblType\" value=\"1\" />\n  ");
-            return new PTProgramData { Guid = ProgramTests.AnnaGuid, Host = "https://127.0.0.1:9/PT_IntegrationService/api/PTSet", Xml = xml };
+            return new PTProgramData { Guid = ProgramTests.KneeProgramGuid, Host = "https://127.0.0.1:9/PT_IntegrationService/api/PTSet", Xml = xml };
         }
 
         [Fact]

@@ -147,24 +147,24 @@ namespace PTM2.Tests
         [Fact]
         public void OnceADayRemindsAtItsTimeWithTheExercisesNotYetDone()
         {
-            var (scheduler, phone, settings, db, exercises, program) = Scheduler(1, 1);
+            var (scheduler, notifications, settings, db, exercises, program) = Scheduler(1, 1);
             settings.NotifyOnceTime = new TimeSpan(23, 59, 59);
             db.SaveOrUpdateExecution(new ExecutionItem { ExerciseId = exercises[0].Id, ExecutedAt = TimeUtils.DateTimeToUnixTimestamp(DateTime.UtcNow) });
             scheduler.UpdateReminders();
-            Assert.Equal(DateTime.Today.AddHours(23).AddMinutes(59).AddSeconds(59), Assert.Single(phone.Scheduled).EventTime);
-            Assert.Equal(1, phone.Scheduled[0].Badge);
+            Assert.Equal(DateTime.Today.AddHours(23).AddMinutes(59).AddSeconds(59), Assert.Single(notifications.Scheduled).EventTime);
+            Assert.Equal(1, notifications.Scheduled[0].Badge);
             Assert.Equal(1, scheduler.PendingExercises);
 
             // Today's time has passed: tomorrow, when nothing is done yet.
             settings.NotifyOnceTime = TimeSpan.Zero;
             scheduler.UpdateReminders();
-            Assert.Equal(DateTime.Today.AddDays(1), Assert.Single(phone.Scheduled).EventTime);
-            Assert.Equal(2, phone.Scheduled[0].Badge);
+            Assert.Equal(DateTime.Today.AddDays(1), Assert.Single(notifications.Scheduled).EventTime);
+            Assert.Equal(2, notifications.Scheduled[0].Badge);
 
             // The program's last day is today: nothing is reminded of tomorrow.
             program.DurationInDays = 2;
             scheduler.UpdateReminders();
-            Assert.Empty(phone.Scheduled);
+            Assert.Empty(notifications.Scheduled);
         }
 
         [Fact]
